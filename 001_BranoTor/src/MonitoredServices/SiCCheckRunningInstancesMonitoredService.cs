@@ -1,0 +1,15 @@
+namespace BranoTor.MonitoredServices
+{
+    public class SiCCheckRunningInstancesMonitoredService : SiCMonitoredService
+    {
+        /// <summary>
+        /// Service type 2, passed to the base constructor to look up name, feature, sequence and
+        /// icon.
+        /// </summary>
+        public SiCCheckRunningInstancesMonitoredService()
+            : base(2)
+        {
+            
+        }
+    }
+}

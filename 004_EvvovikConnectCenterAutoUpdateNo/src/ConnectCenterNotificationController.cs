@@ -1,0 +1,77 @@
+using Evvovik.ConnectCenter.AutoUpdate.InterfacesNova.Messages;
+using Evvovik.ConnectCenter.AutoUpdate.InterfacesNova.Messages.V1;
+using System;
+using System.Globalization;
+using System.IO.Pipes;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+
+namespace Evvovik.ConnectCenter.AutoUpdate.NotificationController
+{
+	/// <summary>
+	/// Sends one start notification per call to the local auto-update service over a named pipe;
+	/// each call builds its own channel factory and channel and leaves both open.
+	/// </summary>
+	internal class ConnectCenterNotificationController : IConnectCenterNotificationHelper
+	{
+		[Obsolete("NotifyAutoUpdateAboutApplicationStart(...) is deprecated, please use NotifyAutoUpdateAboutApplicationStart(ConnectCenterNotificationContext context) instead.")]
+		public void NotifyAutoUpdateAboutApplicationStart(string applicationName, string applicationVersion, string applicationBaseDirectory, CultureInfo uiCultureInfo, bool startedAsNovaPlugin)
+		{
+			// Both overloads must use this same address, or the service will not receive the
+			// notification.
+			var remoteAddress = new Uri("net.pipe://localhost/EvvovikConnectCenterAutoUpdateEventManager");
+
+			var remoteChannelFactory = new ChannelFactory<InterfacesNova.IConnectCenterNotificationController>(new NetNamedPipeBinding(), new EndpointAddress(remoteAddress));
+
+			InterfacesNova.IConnectCenterNotificationController channel = remoteChannelFactory.CreateChannel();
+			// A null culture is sent as an empty name rather than null.
+			var uiCinfo = "";
+			if (uiCultureInfo != null)
+				uiCinfo = uiCultureInfo.Name;
+
+			// The legacy payload carries only the plugin flag; region, database versions and other
+			// settings are absent from it.
+			var payload = CreateJsonPayload(startedAsNovaPlugin);
+
+			channel.NovaApplicationStarted(applicationName, applicationVersion, applicationBaseDirectory, uiCinfo, payload);
+		}
+
+		public void NotifyAutoUpdateAboutApplicationStart(ConnectCenterNotificationContext context)
+		{
+			var remoteAddress = new Uri("net.pipe://localhost/EvvovikConnectCenterAutoUpdateEventManager");
+
+			var remoteChannelFactory = new ChannelFactory<InterfacesNova.IConnectCenterNotificationController>(new NetNamedPipeBinding(), new EndpointAddress(remoteAddress));
+
+			// The channel is a proxy; a missing or stopped service surfaces as a WCF exception
+			// from the call below, not here.
+			InterfacesNova.IConnectCenterNotificationController channel = remoteChannelFactory.CreateChannel();
+			var uiCinfo = "";
+			if (context.UiCultureInfo != null)
+				uiCinfo = context.UiCultureInfo.Name;
+
+			var payload = CreateJsonPayload(context);
+
+			// ApplicationVersion must be set, because ToString is called on it here.
+			channel.NovaApplicationStarted(context.ApplicationName, context.ApplicationVersion.ToString(), context.ApplicationBaseDirectory, uiCinfo, payload);
+		}
+
+		internal string CreateJsonPayload(bool startedAsNovaPlugin)
+		{
+			var payload = new StartedAsNovaPluginContainer<bool>(startedAsNovaPlugin);
+
+			var json = Newtonsoft.Json.JsonConvert.SerializeObject(payload);
+			return json;
+		}
+
+		/// <summary>
+		/// Only members not marked JsonIgnore end up in the payload; name, version, folder and
+		/// culture travel as separate call arguments.
+		/// </summary>
+		internal string CreateJsonPayload(ConnectCenterNotificationContext context)
+		{
+			var json = Newtonsoft.Json.JsonConvert.SerializeObject(context);
+			return json;
+		}
+	}
+
+}

@@ -1,0 +1,13 @@
+namespace SharedUtility.ServiceMessage
+{
+	/// <summary>
+	/// Possible states reported for a monitored service.
+	/// </summary>
+	public enum ServiceStatus
+	{
+		OK,
+		Missing,
+		Warning,
+		Error,
+	}
+}
