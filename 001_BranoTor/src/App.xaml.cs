@@ -209,7 +209,7 @@ namespace BranoTor
                 // list is sent.
                 await Current.Dispatcher.BeginInvoke(new Action(async () =>
                 {
-                    if (SiCServicesMonitorManager.Instance.GetServiceByType((long)MonitoredServiceTypes.BrideLinService)
+                    if (SiCServicesMonitorManager.Instance.GetServiceByType((long)SiEServiceType.BrideLin)
                         is SiCBrideLinMonitoredService brideLinMonitoredService && brideLinMonitoredService.State == 0)
                     {
                         await brideLinMonitoredService.UpdateAndSendSoftwareListToDSCore();
@@ -261,7 +261,7 @@ namespace BranoTor
             // Casts the type to byte here but to long in the startup lookup, so both calls depend
             // on how GetServiceByType treats the numeric value.
             var brideLinMonitoredService = SiCServicesMonitorManager.Instance?
-                .GetServiceByType((byte)MonitoredServiceTypes.BrideLinService) as SiCBrideLinMonitoredService;
+                .GetServiceByType((byte)SiEServiceType.BrideLin) as SiCBrideLinMonitoredService;
 
             brideLinMonitoredService?.DeregisterFromEvents();
 

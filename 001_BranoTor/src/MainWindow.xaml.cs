@@ -46,6 +46,8 @@ namespace BranoTor
 
             var productVersion = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion;
             checkForDarkMode();
+            // The window starts hidden and is never shown, so the tray icon is created here.
+            TaskbarIcon.ForceCreate(false);
 
             Activated += GotFocusHandler;
 
@@ -190,7 +192,7 @@ namespace BranoTor
                 // subscribers only see known event types.
                 if (Enum.IsDefined(typeof(WmDeviceChangeEvents), deviceNotificationEvent))
                 {
-                    UsbDevicesChanged(deviceNotificationEvent, new UsbDeviceChangedEventArgs(deviceNotificationEvent));
+                    UsbDevicesChanged?.Invoke(deviceNotificationEvent, new UsbDeviceChangedEventArgs(deviceNotificationEvent));
                 }
             }
             return IntPtr.Zero;

@@ -29,7 +29,7 @@ namespace BranoTorServer.Controllers
         {
 
 
-            var endpoint = DSCoreEndpoint.DSPLUS;
+            var endpoint = DSCoreEndpoint.OpenPatient;
 
             // A body that fails to parse, or parses to null, fails the type pattern and is
             // rejected here.

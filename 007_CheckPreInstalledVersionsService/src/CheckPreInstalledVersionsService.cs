@@ -271,7 +271,7 @@ namespace CheckPreInstalledVersionsService
             }
 
             logDataItem.InstalledBetasCount = applications.Count(application => application.ReleaseStatus == SoftwareReleaseStatus.Beta);
-            logDataItem.InstalledRCsCount = applications.Count(application => application.ReleaseStatus == SoftwareReleaseStatus.RC);
+            logDataItem.InstalledRCsCount = applications.Count(application => application.ReleaseStatus == SoftwareReleaseStatus.ReleaseCandidate);
 
             // Items with a legitimacy result belong to some conflict; the ones without a result
             // have no conflict.

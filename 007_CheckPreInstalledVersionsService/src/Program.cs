@@ -141,7 +141,7 @@ namespace CheckPreInstalledVersionsService
 
             // The config file is deleted even when the service was not installed, so -uninstall
             // also cleans up leftovers.
-            int type = (int)SiCConfigurationType.Service;
+            int type = (int)SiEServiceType.CheckPreInstalledVersions;
             string configFile = CommonResources.GetConfigurationFilePath(type);
             string configFolder = CommonResources.GetConfigurationFolderPath(type);
 

@@ -53,32 +53,32 @@ namespace NLog.LayoutRenderers
         /// <param name="logEvent">Logging event.</param>
         protected override void Append(StringBuilder builder, LogEventInfo logEvent)
         {
-            if (logEvent.HasCallSite)
+            if (logEvent.CallerMemberName != null || logEvent.CallerFilePath != null)
             {
                 if (MethodName)
                 {
-                    if (logEvent.CallSite.MethodName != null)
+                    if (logEvent.CallerMemberName != null)
                     {
-                        builder.Append(logEvent.CallSite.MethodName);
+                        builder.Append(logEvent.CallerMemberName);
                     }
                     else
                     {
                         builder.Append("<no method>");
                     }
                 }
-                if(FileName && logEvent.CallSite.File != null)
+                if(FileName && logEvent.CallerFilePath != null)
                 {
                     builder.Append("(");
                     if(IncludeSourcePath)
                     {
-                        builder.Append(logEvent.CallSite.File);
+                        builder.Append(logEvent.CallerFilePath);
                     } 
                     else
                     {
-                        builder.Append(Path.GetFileName(logEvent.CallSite.File));
+                        builder.Append(Path.GetFileName(logEvent.CallerFilePath));
                     }
                     builder.Append(":");
-                    builder.Append(logEvent.CallSite.Line);
+                    builder.Append(logEvent.CallerLineNumber);
                     builder.Append(")");
                 }
             }

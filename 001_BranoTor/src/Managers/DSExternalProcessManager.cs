@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using SharedUtility;
 using static PlatformBridge.DSCore.DSCoreConstants;
-using static PlatformBridge.Logging;
+using PlatformBridge.Logging;
 
 namespace BranoTor.Managers
 {
@@ -357,7 +357,7 @@ namespace BranoTor.Managers
     {
       if (string.IsNullOrEmpty(message)) return;
       
-      SharedUtility.LogLevels level = isError ? SharedUtility.LogLevels.ERROR : SharedUtility.LogLevels.INFO;
+      SharedUtility.LogLevels level = isError ? SharedUtility.LogLevels.Error : SharedUtility.LogLevels.Info;
       // Any '{' anywhere counts as JSON; plain text containing a brace goes through the
       // deserialize attempt and falls back to raw logging on failure.
       bool isJson = message.IndexOf('{') >= 0;

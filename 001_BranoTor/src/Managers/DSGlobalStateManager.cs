@@ -16,7 +16,7 @@ using System;
 using System.Globalization;
 using System.Security.Cryptography.X509Certificates;
 using static PlatformBridge.DSCore.DSCoreConstants;
-using static PlatformBridge.Logging;
+using PlatformBridge.Logging;
 using Version = System.Version;
 
 namespace BranoTor.Managers
@@ -179,7 +179,7 @@ namespace BranoTor.Managers
         (Application.Current as App)?.DeleteLatexWorkingDirectory();
 
         Logging.LogInfo("Deleting download directory");
-        DSCoreEndpointHandlers.OpenHandler.DeleteDownloadDirectory();
+        BrideLin.Services.DSCoreEndpointHandlers.OpenHandler.DeleteDownloadDirectory();
 
         // Stays null if the assembly location cannot be read, and then every step that needs a
         // file path inside the install directory is skipped.

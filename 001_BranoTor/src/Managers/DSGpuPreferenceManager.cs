@@ -31,12 +31,12 @@ namespace BranoTor.Managers
         {
           // Walks every loaded user hive under HKEY_USERS, so only users whose hives are currently
           // loaded are cleaned.
-          var users = RegistryUtility.RegistryWrapper.GetSubkeys(RegistrySections.HKEY_USERS);
+          var users = RegistryUtility.RegistryWrapper.GetSubkeys(RegistrySections.Users);
 
           users.ForEach(user =>
           {
             var registryKey = user + @"\" + _userGpuPreferencesKey;
-            var applications = RegistryUtility.RegistryWrapper.GetValueNames(RegistrySections.HKEY_USERS, registryKey);
+            var applications = RegistryUtility.RegistryWrapper.GetValueNames(RegistrySections.Users, registryKey);
             if (applications == null || applications.Count == 0)
             {
               Logging.LogInfo("No GPU Preferences to delete for user " + user);
@@ -50,7 +50,7 @@ namespace BranoTor.Managers
             dsApplications.ForEach(dsApplication =>
             {
               Logging.LogInfo("Deleting key for user " + user + " and application " + dsApplication);
-              RegistryUtility.RegistryWrapper.DeleteRegistryValue(RegistrySections.HKEY_USERS, registryKey, dsApplication);
+              RegistryUtility.RegistryWrapper.DeleteRegistryValue(RegistrySections.Users, registryKey, dsApplication);
             });
           });
         }
@@ -84,7 +84,7 @@ namespace BranoTor.Managers
         private static void DeletePreferencesForUninstalledDSApplications()
         {
             IList<string> applicationFiles = 
-              RegistryUtility.RegistryWrapper.GetValueNames(RegistrySections.HKEY_CURRENT_USER, _userGpuPreferencesKey);
+              RegistryUtility.RegistryWrapper.GetValueNames(RegistrySections.CurrentUser, _userGpuPreferencesKey);
             IList<string> dsApplicationFiles = 
               RegistryUtility.InstalledDSSoftwareService.FilterApplications(applicationFiles);
 
@@ -108,7 +108,7 @@ namespace BranoTor.Managers
                 if (!isInstalled)
                 {
                     RegistryUtility.RegistryWrapper.DeleteRegistryValue
-                      (RegistrySections.HKEY_CURRENT_USER,
+                      (RegistrySections.CurrentUser,
                         _userGpuPreferencesKey, dsApplicationFile);
                 }
 
@@ -130,11 +130,11 @@ namespace BranoTor.Managers
         }
 
         /// <summary>
-        /// Create a string from <see cref="RegistrySections.HKEY_CURRENT_USER"/> and <see cref="_userGpuPreferencesKey"/> that may be used to access the value of a GPU preference for an application.  
+        /// Create a string from <see cref="RegistrySections.CurrentUser"/> and <see cref="_userGpuPreferencesKey"/> that may be used to access the value of a GPU preference for an application.  
         /// </summary>
         protected internal static string GetRegistryKeyForGpuPreferences()
         {
-            var registrySectionsKey = RegistrySections.HKEY_CURRENT_USER.AsString();
+            var registrySectionsKey = RegistrySections.CurrentUser.AsString();
             // Path.Combine supplies the backslash separator, e.g. "HKEY_CURRENT_USER" plus the key
             // gives "HKEY_CURRENT_USER\Software\Microsoft\DirectX\UserGpuPreferences", assuming
             // AsString returns the hive name.

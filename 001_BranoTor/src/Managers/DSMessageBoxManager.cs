@@ -2,7 +2,6 @@ using BranoTor.Controls;
 using SiControls.Commands;
 using SiControls.CustomControls;
 using SharedUtility;
-using SharedUtility.Application;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using VelbeTra;

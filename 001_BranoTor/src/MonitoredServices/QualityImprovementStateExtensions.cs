@@ -8,7 +8,7 @@ namespace BranoTor.MonitoredServices
         /// Null maps to Missing, an integer defined in the enum casts straight across, and any
         /// other integer maps to Unknown.
         /// </summary>
-        public static QualityImprovementState FromInt(int? value)
+        public static QualityImprovementState FromInt(this int? value)
         {
             if (value is null)
             {

@@ -110,7 +110,7 @@ namespace BranoTor.MonitoredServices
                 {
                     return _identityPath;
                 }
-                string configurationFolderPath = CommonResources.GetConfigurationLogsPath( ServiceType.DSHARE );
+                string configurationFolderPath = CommonResources.GetConfigurationLogsPath( SiEServiceType.BrideLin );
                 _identityPath = Path.Combine( configurationFolderPath, "Identity.json" );
                 return _identityPath;
             }
@@ -124,7 +124,7 @@ namespace BranoTor.MonitoredServices
                 {
                     return _assetDataPath;
                 }
-                string configurationFolderPath = CommonResources.GetConfigurationLogsPath( ServiceType.DSHARE );
+                string configurationFolderPath = CommonResources.GetConfigurationLogsPath( SiEServiceType.BrideLin );
                 _assetDataPath = Path.Combine( configurationFolderPath, "AssetData.json" );
                 return _assetDataPath;
             }
@@ -198,7 +198,7 @@ namespace BranoTor.MonitoredServices
 
         private string _assetDataPath;
 
-        public SiCBrideLinMonitoredService() : base( (int) ServiceType.DSHARE )
+        public SiCBrideLinMonitoredService() : base( (int) SiEServiceType.BrideLin )
         {
             HyperlinkCommand = new SiCRelayCommand( ExecuteHyperlinkClickedCommand );
             Limit = VelbeTraWrapper.GetStringResource( "String_IDS_BrideLinLimit" );
@@ -601,12 +601,12 @@ namespace BranoTor.MonitoredServices
             await UpdateAccountInfo();
             RegistryWrapper.MonitorChanges(
                 OnQualityImprovementStateChanged,
-                RegistrySections.HKLM,
+                RegistrySections.LocalMachine,
                 _commonSettingsFolder,
                 "ParticipateSoftwareImprovement" );
             RegistryWrapper.MonitorChanges(
                 OnQualityImprovementStateChanged,
-                RegistrySections.HKLM,
+                RegistrySections.LocalMachine,
                 _commonSettingsFolder,
                 "ParticipateSoftwareImprovement2022" );
             CheckForHardwareChange();
@@ -649,8 +649,8 @@ namespace BranoTor.MonitoredServices
         }
 
         /// <summary>
-        /// A missing config file is created from a default ShareStatusFile, then read back as
-        /// ShareConfigFile; any error leaves _serviceConfig null, which SendNotification catches as
+        /// A missing config file is created from a default ShareConfigFile, then read back; any
+        /// error leaves _serviceConfig null, which SendNotification catches as
         /// an exception.
         /// </summary>
         private void ReadConfigFile()
@@ -664,7 +664,7 @@ namespace BranoTor.MonitoredServices
                             CommonResources.GetConfigurationFolderPath(
                             ServiceType ) );
                     File.WriteAllText( _configurationFilePath,
-                            JsonConvert.SerializeObject( new ShareStatusFile() ) );
+                            JsonConvert.SerializeObject( new ShareConfigFile() ) );
                 }
 
                 _serviceConfig = JsonConvert.DeserializeObject<ShareConfigFile>( File.ReadAllText(

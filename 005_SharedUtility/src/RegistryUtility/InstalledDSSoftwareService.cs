@@ -84,7 +84,7 @@ namespace SharedUtility.RegistryUtility
             {
                 // Yields a path such as "HKEY_LOCAL_MACHINE\Software\...\Setup\<name>", the fully
                 // qualified form that Registry.GetValue expects.
-                string registryPath = Path.Combine(RegistrySections.LocalMachine.AsString(), _applicationSetupKey, applicationName);
+                string registryPath = String.Join(@"\", RegistrySections.LocalMachine.AsString(), _applicationSetupKey, applicationName);
 
                 string fixedAppName = applicationName;
 

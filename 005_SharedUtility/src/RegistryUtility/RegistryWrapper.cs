@@ -97,6 +97,29 @@ namespace SharedUtility.RegistryUtility
             => RegistryWrapper.GetValue(keyName, valueName, defaultValue) as T;
 
         /// <summary>
+        /// Get all subkeys of a given registry section.
+        /// </summary>
+        /// <param name="section"></param>
+        /// <returns>All direct sub key names of the section's own root key.</returns>
+        public static IList<string> GetSubkeys(RegistrySections section)
+        {
+            try
+            {
+                return section.AsKey().GetSubKeyNames();
+            }
+            catch (InvalidEnumArgumentException)
+            {
+                Logging.LogError($"Invalid value passed for parameter of type {nameof(RegistrySections)}: {section.Ordinal()}.");
+                return null;
+            }
+            catch (Exception e)
+            {
+                Logging.LogError(e.Message);
+                return null;
+            }
+        }
+
+        /// <summary>
         /// Get all subkeys of a given registry key.
         /// </summary>
         /// <param name="section"></param>

@@ -9,5 +9,9 @@ namespace SharedUtility.ServiceMessage
 		Missing,
 		Warning,
 		Error,
+		Critical,
+		DATA_PENDING,
+		DATA_TIMEDOUT,
+		DATA_ERROR,
 	}
 }

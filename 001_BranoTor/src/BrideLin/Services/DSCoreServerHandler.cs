@@ -64,6 +64,7 @@ namespace BranoTor.BrideLin.Services
             if (serverStream == null || args.PipeName != DSCoreConstants.DSCorePipeName || string.IsNullOrEmpty(args.Request))
             {
                 SharedUtility.Logging.LogInfo("Invalid request received.");
+                NamedPipeServer.SignalConnectionCanBeClosed(serverStream);
                 return;
             }
 
@@ -76,6 +77,7 @@ namespace BranoTor.BrideLin.Services
             catch (Exception e)
             {
                 SharedUtility.Logging.LogError(e.Message);
+                NamedPipeServer.SignalConnectionCanBeClosed(serverStream);
                 return;
             }
 

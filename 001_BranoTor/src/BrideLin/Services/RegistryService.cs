@@ -55,12 +55,12 @@ namespace BranoTor.BrideLin.Services
 
         public static bool DeleteQualityImprovement2022Key()
         {
-            return RegistryWrapper.DeleteRegistryValue(RegistrySections.HkeyCurrentUser, _commonSettingsFolderShort, _qualityImprovement2022KeyValueName);
+            return RegistryWrapper.DeleteRegistryValue(RegistrySections.CurrentUser, _commonSettingsFolderShort, _qualityImprovement2022KeyValueName);
         }
 
         public static bool DeleteExportDirectory()
         {
-            return RegistryWrapper.DeleteRegistryValue(RegistrySections.HkeyCurrentUser, _commonSettingsFolderShort, _brideLinExportKeyValueName);
+            return RegistryWrapper.DeleteRegistryValue(RegistrySections.CurrentUser, _commonSettingsFolderShort, _brideLinExportKeyValueName);
         }
 
         /// <summary>
@@ -70,13 +70,13 @@ namespace BranoTor.BrideLin.Services
         {
             // Each subkey of HKEY_USERS is treated as a user hive, and the per-user path is built
             // below under that subkey.
-            IList<string> users = RegistryWrapper.GetSubkeys(RegistrySections.HkeyUsers);
+            IList<string> users = RegistryWrapper.GetSubkeys(RegistrySections.Users);
             FunctionalHelpers.ForEach(users, (user) =>
             {
                 // Must match the short settings path apart from the leading user subkey.
                 string keyForUser = $@"{user}\Software\Evvovik Dental Systems\CADCAM\Common\Settings";
                 SharedUtility.Logging.LogInfo($"Deleting AutoDXDExport registry key for user {user}");
-                RegistryWrapper.DeleteRegistryValue(RegistrySections.HkeyUsers, keyForUser, _brideLinExportKeyValueName);
+                RegistryWrapper.DeleteRegistryValue(RegistrySections.Users, keyForUser, _brideLinExportKeyValueName);
             });
         }
     }

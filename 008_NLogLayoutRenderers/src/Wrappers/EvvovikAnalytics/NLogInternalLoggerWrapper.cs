@@ -4,7 +4,7 @@ using System;
 
 namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
 {
-    class NLogInternalLoggerWrapper : ILogger
+    class NLogInternalLoggerWrapper : Microsoft.Extensions.Logging.ILogger
     {
         public IDisposable BeginScope<TState>(TState state)
         {

@@ -19,7 +19,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
         {
             // The path is built as a full hive-prefixed string for reads and writes, while
             // deletion takes the hive and relative key separately.
-            string prefixPath = RegistrySections.HKEY_LOCAL_MACHINE.AsString();
+            string prefixPath = RegistrySections.LocalMachine.AsString();
             string registryKey = Path.Combine("SOFTWARE", "Evvovik Dental Systems", "CADCAM", "inLab CAM");
             string fullKey = Path.Combine(prefixPath, registryKey);
 
@@ -62,7 +62,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
                 });
 
                 // Both the timeout and a wrong value type end up here as not opened.
-                if (instanceOpenedInfo.Opened)
+                if (instanceOpenedInfo?.Opened == true)
                 {
                     TimeSpan elapsed = instanceOpenedInfo.Time - startTime;
 
@@ -78,7 +78,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
             LogInfo($"Cleaning up registry...");
             // The value is removed on every failure path so a later instance does not pick up a
             // stale file path.
-            bool deleteResult = RegistryWrapper.DeleteRegistryValue(RegistrySections.HKEY_LOCAL_MACHINE, registryKey, "blc_paths");
+            bool deleteResult = RegistryWrapper.DeleteRegistryValue(RegistrySections.LocalMachine, registryKey, "blc_paths");
             if (!deleteResult)
             {
                 LogError($"Could not remove value from registry.");

@@ -1,6 +1,5 @@
 using BranoTor.Managers;
 using BranoTor.MonitoredServices;
-using BranoTor.Properties;
 using PlatformBridge.DSCore;
 using PlatformBridge.DSCore.Models;
 using System;
@@ -21,7 +20,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
          */
         public static async Task<DSCoreInternalMessage<LogoutResponse>> HandleRequest(DSCoreInternalMessage<object> message)
         {
-            DSCoreInternalMessage < LogoutResponse > typedMessage = RequestHandling.GetTypedRequestMessage<LogoutResponse>(message, DSCoreEndpoint.Logout);
+            DSCoreInternalMessage < LogoutRequest > typedMessage = RequestHandling.GetTypedRequestMessage<LogoutRequest>(message, DSCoreEndpoint.Logout);
 
             // The returned task completes once the delegate is queued or reaches its first await,
             // not when the account update finishes, so the response is sent before the refresh

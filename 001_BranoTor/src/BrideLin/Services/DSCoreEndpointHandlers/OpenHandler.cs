@@ -185,10 +185,10 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
             Logging.LogDebug("ID of the download: " + downloadId + ".", "DS Core");
 
             SiCToastManager.Instance.Show(
-                id: downloadId,
-                title: VelbeTraWrapper.GetStringResource("String_IDS_BrideLinNotificationHeader"),
-                message: string.Format(VelbeTraWrapper.GetStringResource("String_IDS_DSCoreDownloadNotificationText"), info.FileName),
-                progress: 0);
+                messageId: downloadId,
+                header: VelbeTraWrapper.GetStringResource("String_IDS_BrideLinNotificationHeader"),
+                text: string.Format(VelbeTraWrapper.GetStringResource("String_IDS_DSCoreDownloadNotificationText"), info.FileName),
+                initialProgress: 0);
 
             // Download file
             using (WebClient webClient = new WebClient())
@@ -210,7 +210,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
 
                 bool timedOut = !await PlatformBridge.Pipes.TimeoutHelper.AttemptCallWithTimeoutAsync(
                     timeout: TimeSpan.FromHours(1),
-                    taskGenerator: async (cancellationToken) =>
+                    asyncCall: async (cancellationToken) =>
                     {
                         while (!cancellationToken.IsCancellationRequested)
                         {
@@ -245,7 +245,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
             var softwareVersion = software?.Version ?? string.Empty;
             try
             {
-                SiCToastManager.Instance.UpdateToast(downloadId, string.Format(VelbeTraWrapper.GetStringResource("String_IDS_DSCoreOpeningNotificationText"), info.FileName, softwareName, softwareVersion));
+                SiCToastManager.Instance.UpdateToast(downloadId, string.Format(VelbeTraWrapper.GetStringResource("String_IDS_DSCoreOpeningNotificationText"), info.FileName, softwareName, softwareVersion), null);
             }
             catch (ArgumentException ae)
             {

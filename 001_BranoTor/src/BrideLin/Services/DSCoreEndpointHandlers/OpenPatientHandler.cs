@@ -81,7 +81,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
                 toastMessage = $"Patient {request.LastName}, {request.FirstName} could not be opened because the Connect SW was already open on this device.";
 
                 // The final -1 argument is passed only for this error toast; the start-up toast
-                // below omits it and is closed by the timeout callback instead.
+                // below passes null (indeterminate) and is closed by the timeout callback instead.
                 SiCToastManager.Instance.Show(
                       messageId,
                       GetStringResource("String_IDS_BrideLinNotificationHeader"),
@@ -112,7 +112,8 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
             SiCToastManager.Instance.Show(
                  messageId,
                  GetStringResource("String_IDS_BrideLinNotificationHeader"),
-                 toastMessage);
+                 toastMessage,
+                 null);
 
             ProcessStartInfo startInfo = new ProcessStartInfo(software.ExecutablePath, RequestToCliArguments(request))
             {
@@ -135,6 +136,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
                 if (!success)
                 {
                     LogError($"Failed to start software with new scan.");
+                    SiCToastManager.Instance.CloseToast(messageId);
 
                     return DSCoreInternalMessage<OpenPatientResponse>.InternalError(DSCoreEndpoint.OpenPatient, $"Could not start software");
                 }
@@ -142,6 +144,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
             catch (Exception e)
             {
                 LogError($"Failed to start software with new scan: {e.Message}");
+                SiCToastManager.Instance.CloseToast(messageId);
                 return DSCoreInternalMessage<OpenPatientResponse>.InternalError(DSCoreEndpoint.OpenPatient, $"Could not start software");
             }
 
