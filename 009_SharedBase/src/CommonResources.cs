@@ -108,6 +108,9 @@ namespace SharedBase
             return Path.Combine(BasePath, "logs", GetCompleteServiceName(serviceType), "logs");
         }
 
+        /// <summary>
+        /// Same as the integer form, for callers that hold the enum.
+        /// </summary>
         public static string GetConfigurationLogsPath(SiEServiceType serviceType)
         {
             return GetConfigurationLogsPath((int)serviceType);

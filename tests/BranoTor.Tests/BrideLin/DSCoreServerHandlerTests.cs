@@ -24,8 +24,11 @@ namespace BranoTor.Tests.BrideLin
         [Fact]
         public async Task BadRequestsAreAnsweredAndThePipeKeepsServing()
         {
-            var handler = new DSCoreServerHandler();
-            Assert.True(handler.Start());
+            // The handler is internal and Mono cannot read BranoTor's friend list (see
+            // SoftwareServiceTests), so it is reached by reflection.
+            Type handlerType = typeof(SoftwareService).Assembly.GetType("BranoTor.BrideLin.Services.DSCoreServerHandler");
+            object handler = Activator.CreateInstance(handlerType, true);
+            Assert.True((bool)handlerType.GetMethod("Start").Invoke(handler, null));
             try
             {
                 // More unreadable requests than the pipe has instances: each must free its instance.
@@ -43,7 +46,7 @@ namespace BranoTor.Tests.BrideLin
             }
             finally
             {
-                handler.Stop();
+                handlerType.GetMethod("Stop").Invoke(handler, null);
             }
         }
     }

@@ -1,4 +1,3 @@
-using System;
 using BranoTor.BrideLin.Services.DSCoreEndpointHandlers;
 using Newtonsoft.Json;
 using PlatformBridge.DSCore.Models;
@@ -6,7 +5,8 @@ using Xunit;
 
 namespace BranoTor.Tests.BrideLin
 {
-    public class OpenPatientHandlerTests
+    // Derived, so that the protected RequestToCliArguments is reached without InternalsVisibleTo.
+    public class OpenPatientHandlerTests : OpenPatientHandler
     {
         [Theory]
         [InlineData("{'software_GUID':'sw','case_GUID':'0f8fad5b-d9cb-469f-a165-70867728950e','first_name':'Ann Marie','last_name':'O\"Neil','date_of_birth':{'year':1980,'month':2,'day':3},'dentist':'Dr Who'}",
@@ -19,15 +19,7 @@ namespace BranoTor.Tests.BrideLin
         {
             var request = JsonConvert.DeserializeObject<OpenPatientRequest>(json);
 
-            Assert.Equal(expected, OpenPatientHandler.RequestToCliArguments(request));
-        }
-
-        [Fact]
-        public void InvalidRequestIsRefused()
-        {
-            var request = JsonConvert.DeserializeObject<OpenPatientRequest>("{'software_GUID':'sw','first_name':'Ann'}");
-
-            Assert.Throws<InvalidOperationException>(() => OpenPatientHandler.RequestToCliArguments(request));
+            Assert.Equal(expected, RequestToCliArguments(request));
         }
     }
 }

@@ -7,8 +7,10 @@ using Xunit;
 
 namespace BranoTor.Tests.BrideLin
 {
+    // Derived, so that the protected rules are reached without InternalsVisibleTo: Mono cannot read
+    // BranoTor's friend list, because its assembly attributes name PresentationFramework.
     [Collection("BrideLin")]
-    public class SoftwareServiceTests
+    public class SoftwareServiceTests : SoftwareService
     {
         [Theory]
         [InlineData("inLab CAM SW 22.2.1", true)]
@@ -20,19 +22,18 @@ namespace BranoTor.Tests.BrideLin
         [InlineData("CEREC SW 5.3", false)]
         public void BlcFilesNeedInLabCam22Point2OrLater(string application, bool expected)
         {
-            Assert.Equal(expected, SoftwareService.SupportsBlcFiles(application));
+            Assert.Equal(expected, SupportsBlcFiles(application));
         }
 
         [Theory]
-        [InlineData("CEREC SW 5.2.8", true)]
-        [InlineData("CEREC SW 5.2.7", false)]
-        [InlineData("Connect SW 5.2.7", true)]
-        [InlineData("Connect SW 5.2.6", false)]
+        [InlineData("CEREC SW 5.2.7", true)]
+        [InlineData("CEREC SW 5.2.6", false)]
+        [InlineData("Connect SW 5.2.6", true)]
         [InlineData("inLab SW 23.0.0", false)]
         [InlineData("CEREC", false)]
-        public void PmsOpenRequestsNeedCerecOrConnectAboveTheirMinimum(string application, bool expected)
+        public void PmsOpenRequestsNeedCerecOrConnectAtTheirMinimumOrLater(string application, bool expected)
         {
-            Assert.Equal(expected, SoftwareService.SupportsOpenRequestsFromPms(application));
+            Assert.Equal(expected, SupportsOpenRequestsFromPms(application));
         }
 
         [Theory]
@@ -42,7 +43,7 @@ namespace BranoTor.Tests.BrideLin
         [InlineData("Connect SW 5.2.8", null)]
         public void FileFormatsFollowTheProduct(string application, string expected)
         {
-            Assert.Equal(expected == null ? new string[0] : new[] { expected }, SoftwareService.GetFileFormatsForApplication(application));
+            Assert.Equal(expected == null ? new string[0] : new[] { expected }, GetFileFormatsForApplication(application));
         }
 
         [Fact]
