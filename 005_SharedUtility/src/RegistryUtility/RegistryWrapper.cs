@@ -102,22 +102,7 @@ namespace SharedUtility.RegistryUtility
         /// <param name="section"></param>
         /// <returns>All direct sub key names of the section's own root key.</returns>
         public static IList<string> GetSubkeys(RegistrySections section)
-        {
-            try
-            {
-                return section.AsKey().GetSubKeyNames();
-            }
-            catch (InvalidEnumArgumentException)
-            {
-                Logging.LogError($"Invalid value passed for parameter of type {nameof(RegistrySections)}: {section.Ordinal()}.");
-                return null;
-            }
-            catch (Exception e)
-            {
-                Logging.LogError(e.Message);
-                return null;
-            }
-        }
+            => GetSubkeys(section, string.Empty);
 
         /// <summary>
         /// Get all subkeys of a given registry key.
