@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using SharedBase;
 using Environment = System.Environment;
@@ -102,13 +104,24 @@ namespace SharedUtility
         {
             Logging.LogInfo("GlobalExceptionHandler start");
 
+            // Without a loaded PresentationFramework there is no WPF application, and a process
+            // that has none (a service) never has to load it.
+            if (AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework"))
+            {
+                HookDispatcher();
+            }
+
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void HookDispatcher()
+        {
             if (System.Windows.Application.Current != null)
             {
                 System.Windows.Application.Current.DispatcherUnhandledException +=
                     OnDispatcherUnhandledException;
             }
-
-            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
         }
 
         private static void OnDispatcherUnhandledException(object sender,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using SharedUtility.Messaging;
@@ -58,14 +59,15 @@ namespace CheckPreInstalledVersionsService.Tests
         }
 
         /// <summary>
-        /// Starts the service as the service control manager does (OnStart through OnDebug).
+        /// Starts the service as the service control manager does: OnStart (through OnDebug) on a
+        /// thread of its own.
         /// </summary>
         public void StartService()
         {
             while (_messages.TryTake(out _)) { }
             var service = new Service();
             _services.Add(service);
-            service.OnDebug();
+            Task.Run(() => service.OnDebug()).Wait();
         }
 
         public SiCServiceMessage WaitForMessage(Func<SiCServiceMessage, bool> until = null)
