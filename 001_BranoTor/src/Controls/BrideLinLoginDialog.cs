@@ -38,11 +38,11 @@ namespace BranoTor.Controls
             loginButton.Click += (sender, args) => service?.Login(_userName.Text, _password.Password, _region.SelectedItem as string);
 
             var panel = new StackPanel();
-            panel.Children.Add(new Label { Content = GetStringResource("String_IDS_BrideLinLoginWindowUserName") });
+            panel.Children.Add(new TextBlock { Text = GetStringResource("String_IDS_BrideLinLoginWindowUserName") });
             panel.Children.Add(_userName);
-            panel.Children.Add(new Label { Content = GetStringResource("String_IDS_BrideLinLoginWindowPassword") });
+            panel.Children.Add(new TextBlock { Text = GetStringResource("String_IDS_BrideLinLoginWindowPassword") });
             panel.Children.Add(_password);
-            panel.Children.Add(new Label { Content = GetStringResource("String_IDS_BrideLinLoginWindowRegion") });
+            panel.Children.Add(new TextBlock { Text = GetStringResource("String_IDS_BrideLinLoginWindowRegion") });
             panel.Children.Add(_region);
             panel.Children.Add(loginButton);
             Content = panel;

@@ -57,7 +57,7 @@ namespace BranoTor.Managers
         /// Combined with the CommonApplicationData folder, so the logs and status file are shared
         /// by all users of the machine.
         /// </summary>
-        private readonly string _logDirectoryRelativeToAppDataFolder = @"Contoso\CADCAM\DS Monitor\logs\BranoTor\logs\";
+        private readonly string _logDirectoryRelativeToAppDataFolder = @"Valtara Evvovik\CADCAM\DS Monitor\logs\BranoTor\logs\";
 
         private static readonly int _defaultMaxLogFileAgeInDays = 180;
         private static readonly int _configPurgeIntervalInDays = 1;
