@@ -28,7 +28,7 @@ namespace BranoTor.LatexFactory
         /// <summary>
         /// Page margins in centimetres.
         /// </summary>
-        public LatMargin Margin { get; set; } = new LatMargin();
+        private readonly LatMargin _margin = new LatMargin();
 
         /// <summary>
         /// A null binary path runs lualatex from the PATH. The working directory holds the .tex
@@ -68,15 +68,6 @@ namespace BranoTor.LatexFactory
         {
             string content = @"\leavevmode" + ApplyFont(text.Font, text.Text) + (text.IsNewLine ? @"\\" : string.Empty);
             _body.Add(text.IsCenter ? @"\begin{center}" + content + @"\end{center}" : content);
-        }
-
-        public void Add(LatParagraph paragraph)
-        {
-            if (!string.IsNullOrEmpty(paragraph.Heading))
-            {
-                _body.Add(@"\par\noindent" + ApplyFont(paragraph.Font, @"\textbf{" + paragraph.Heading + "}") + @"\par");
-            }
-            _body.Add(@"\noindent" + ApplyFont(paragraph.Font, paragraph.Text) + @"\par");
         }
 
         /// <summary>
@@ -199,7 +190,7 @@ namespace BranoTor.LatexFactory
         {
             var builder = new StringBuilder();
             builder.AppendLine(@"\documentclass{article}");
-            builder.AppendLine(string.Format(CultureInfo.InvariantCulture, @"\usepackage[top={0}cm,bottom={1}cm,left={2}cm,right={3}cm]{{geometry}}", Margin.Top, Margin.Bottom, Margin.Left, Margin.Right));
+            builder.AppendLine(string.Format(CultureInfo.InvariantCulture, @"\usepackage[top={0}cm,bottom={1}cm,left={2}cm,right={3}cm]{{geometry}}", _margin.Top, _margin.Bottom, _margin.Left, _margin.Right));
             builder.AppendLine(@"\usepackage{graphicx}");
             builder.AppendLine(@"\usepackage{colortbl}");
             builder.AppendLine(@"\definecolor{LightBlack}{gray}{0.2}");
