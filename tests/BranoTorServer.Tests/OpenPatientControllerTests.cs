@@ -14,8 +14,10 @@ namespace BranoTorServer.Tests
 {
     /// <summary>
     /// POST api/openPatient through the real host; the pipe peer stands where BranoTor's
-    /// DSCoreServerHandler stands. One class, so the pipe name is never served twice at once.
+    /// DSCoreServerHandler stands. One collection with DSCoreControllersTests, so the pipe name is
+    /// never served twice at once.
     /// </summary>
+    [Collection("DSCore pipe")]
     public class OpenPatientControllerTests : IClassFixture<WebApplicationFactory<Program>>
     {
         private const string ValidBody =

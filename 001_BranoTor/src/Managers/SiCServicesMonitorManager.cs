@@ -148,7 +148,7 @@ namespace BranoTor.Managers
 
         private void LogsPurgeTimer_Tick(object sender, EventArgs args)
         {
-
+            this.PurgeLogs();
         }
         #endregion
 
@@ -174,6 +174,7 @@ namespace BranoTor.Managers
 
             // Purge old log files
             this.PurgeLogs();
+            this.StartLogsPurgeTimer();
         }
 
         /// <summary>
