@@ -31,7 +31,8 @@ namespace BranoTorServer.Tests
         /// Posts the body while a peer answers with the given reply; returns the status, the
         /// answer and the message that reached the pipe.
         /// </summary>
-        private async Task<(int status, string body, string request)> PostToBranoTor(string path, string body, object reply)
+        internal static async Task<(int status, string body, string request)> PostToBranoTor(
+            WebApplicationFactory<Program> factory, string path, string body, object reply)
         {
             string request = null;
             var server = new NamedPipeServer(DSCoreConstants.DSCorePipeName, 1, true);
@@ -45,7 +46,7 @@ namespace BranoTorServer.Tests
             Assert.Equal(1, server.Start());
             try
             {
-                var response = await _factory.CreateClient().PostAsync(path,
+                var response = await factory.CreateClient().PostAsync(path,
                     body == null ? null : new StringContent(body, Encoding.UTF8, "application/json"));
                 return ((int)response.StatusCode, await response.Content.ReadAsStringAsync(), request);
             }
@@ -61,7 +62,7 @@ namespace BranoTorServer.Tests
             var reply = DSCoreInternalMessage<OpenResponse>.Payload(DSCoreEndpoint.Open,
                 new OpenResponse { State = true, SoftwareGuid = "app-1", FileName = "scan" });
 
-            var (status, body, request) = await PostToBranoTor("api/open",
+            var (status, body, request) = await PostToBranoTor(_factory, "api/open",
                 "{\"downloadURL\":\"http://localhost/scan\",\"softwareGUID\":\"app-1\",\"extension\":\".stl\"}", reply);
 
             Assert.Equal(202, status);
@@ -77,7 +78,7 @@ namespace BranoTorServer.Tests
         {
             var reply = DSCoreInternalMessage<DeviceNameResponse>.Payload(DSCoreEndpoint.DeviceName, new DeviceNameResponse());
 
-            var (status, body, request) = await PostToBranoTor("api/deviceName", "{\"deviceName\":\"Lab 2\"}", reply);
+            var (status, body, request) = await PostToBranoTor(_factory, "api/deviceName", "{\"deviceName\":\"Lab 2\"}", reply);
 
             Assert.Equal(200, status);
             Assert.Equal("{}", body);
@@ -91,7 +92,7 @@ namespace BranoTorServer.Tests
         {
             var reply = DSCoreInternalMessage<LogoutResponse>.Payload(DSCoreEndpoint.Logout, new LogoutResponse());
 
-            var (status, _, request) = await PostToBranoTor("api/logout", null, reply);
+            var (status, _, request) = await PostToBranoTor(_factory, "api/logout", null, reply);
 
             Assert.Equal(202, status);
             Assert.Equal(DSCoreEndpoint.Logout,
@@ -103,7 +104,7 @@ namespace BranoTorServer.Tests
         [InlineData("api/deviceName", "{}")]
         public async Task BodyMissingARequiredField_Answers400_WithoutReachingBranoTor(string path, string body)
         {
-            var (status, answer, request) = await PostToBranoTor(path, body, null);
+            var (status, answer, request) = await PostToBranoTor(_factory, path, body, null);
 
             Assert.Equal(400, status);
             Assert.Equal("{\"error\":\"Invalid payload\"}", answer);

@@ -1,4 +1,3 @@
-using System.IO.Pipes;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -6,8 +5,6 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Newtonsoft.Json;
 using PlatformBridge.DSCore;
 using PlatformBridge.DSCore.Models;
-using PlatformBridge.Pipes;
-using PlatformBridge.Pipes.Extensions;
 using Xunit;
 
 namespace BranoTorServer.Tests
@@ -55,36 +52,21 @@ namespace BranoTorServer.Tests
         [InlineData("internal", 500, "{\"error\":\"Internal server error\"}")]
         public async Task ValidBody_IsHandedToBranoTor_AndItsReplyAnswered(string reply, int expectedStatus, string expectedBody)
         {
-            DSCoreInternalMessage<OpenPatientRequest> seen = null;
-            var server = new NamedPipeServer(DSCoreConstants.DSCorePipeName, 1, true);
-            server.RequestReceived += (sender, args) =>
-            {
-                var stream = (NamedPipeServerStream)sender;
-                seen = JsonConvert.DeserializeObject<DSCoreInternalMessage<OpenPatientRequest>>(args.Request);
-                var answer = reply == "payload"
-                    ? DSCoreInternalMessage<OpenPatientResponse>.Payload(DSCoreEndpoint.OpenPatient, new OpenPatientResponse())
-                    : reply == "client"
-                        ? DSCoreInternalMessage<OpenPatientResponse>.ClientError(DSCoreEndpoint.OpenPatient, "Could not find application for given GUID", 404)
-                        : DSCoreInternalMessage<OpenPatientResponse>.InternalError(DSCoreEndpoint.OpenPatient, "Incoming message was invalid.");
-                stream.WriteAllText(JsonConvert.SerializeObject(answer));
-                server.SignalConnectionCanBeClosed(stream);
-            };
-            Assert.Equal(1, server.Start());
-            try
-            {
-                var (status, answerBody) = await Post(ValidBody);
+            var answer = reply == "payload"
+                ? DSCoreInternalMessage<OpenPatientResponse>.Payload(DSCoreEndpoint.OpenPatient, new OpenPatientResponse())
+                : reply == "client"
+                    ? DSCoreInternalMessage<OpenPatientResponse>.ClientError(DSCoreEndpoint.OpenPatient, "Could not find application for given GUID", 404)
+                    : DSCoreInternalMessage<OpenPatientResponse>.InternalError(DSCoreEndpoint.OpenPatient, "Incoming message was invalid.");
 
-                Assert.Equal(expectedStatus, status);
-                Assert.Equal(expectedBody, answerBody);
-                Assert.Equal(DSCoreEndpoint.OpenPatient, seen.Endpoint);
-                Assert.Equal("app-1", seen.Data.SoftwareGuid);
-                Assert.Equal("Lovelace", seen.Data.LastName);
-                Assert.Equal("1815-12-10", seen.Data.DateOfBirth.ToString());
-            }
-            finally
-            {
-                server.Stop();
-            }
+            var (status, answerBody, request) = await DSCoreControllersTests.PostToBranoTor(_factory, "api/openPatient", ValidBody, answer);
+
+            Assert.Equal(expectedStatus, status);
+            Assert.Equal(expectedBody, answerBody);
+            var seen = JsonConvert.DeserializeObject<DSCoreInternalMessage<OpenPatientRequest>>(request);
+            Assert.Equal(DSCoreEndpoint.OpenPatient, seen.Endpoint);
+            Assert.Equal("app-1", seen.Data.SoftwareGuid);
+            Assert.Equal("Lovelace", seen.Data.LastName);
+            Assert.Equal("1815-12-10", seen.Data.DateOfBirth.ToString());
         }
 
         [Fact]
