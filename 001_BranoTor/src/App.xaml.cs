@@ -345,7 +345,15 @@ namespace BranoTor
                 var fileContent = File.ReadAllText(path);
 
                 // This is to ensure smooth transition (keeping potentially customized config values):
-                rootObject = JsonConvert.DeserializeObject<ConfigObject>(fileContent);
+                try
+                {
+                    rootObject = JsonConvert.DeserializeObject<ConfigObject>(fileContent);
+                }
+                catch (JsonSerializationException)
+                {
+                    // A missing property or a value of another type leaves rootObject null, so the
+                    // file is read below as strings.
+                }
 
                 // Re-usable local function:
                 int? GetIntegerFromStringDictionary(IDictionary<string, string> dictionary, string key)
@@ -459,9 +467,8 @@ namespace BranoTor
                 string zipPath = saveFileDialog.FileName;
                 string extension = Path.GetExtension(zipPath);
 
-                // The comparison is case sensitive, so a name typed as ".PDF" is rejected with the
-                // error message.
-                if (extension == ".pdf")
+                // The comparison ignores case, so a name typed as ".PDF" is saved as well.
+                if (string.Equals(extension, ".pdf", StringComparison.OrdinalIgnoreCase))
                 {
                     _latexDocument.CreatePdf(saveFileDialog.FileName);
                 }

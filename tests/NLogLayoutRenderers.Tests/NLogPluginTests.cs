@@ -1,8 +1,11 @@
 using Evvovik.Cryptography;
+using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using NLog;
+using NLog.Common;
 using NLog.Config;
 using NLog.Fluent;
+using NLog.LayoutRenderers.Wrappers.EvvovikAnalytics;
 using NLog.Targets;
 using System;
 using System.IO;
@@ -89,9 +92,29 @@ namespace NLogLayoutRenderers.Tests
         [Theory]
         [InlineData(null, "test-key")]
         [InlineData("true", null)]
+        [InlineData("false", "test-key")]
+        [InlineData("0", "test-key")]
         public void TargetSendsNothingWithoutParticipationOrApiKey(string participation, string apiKey)
         {
             Assert.Empty(LogThroughTargetInDomain(participation, apiKey));
+        }
+
+        [Fact]
+        public void InternalLoggerWrapperWritesTheFormattedMessage()
+        {
+            var writer = new StringWriter();
+            InternalLogger.LogWriter = writer;
+            InternalLogger.LogLevel = NLog.LogLevel.Info;
+            try
+            {
+                new NLogInternalLoggerWrapper().LogInformation("forwarder found at port {Port}", 2222);
+            }
+            finally
+            {
+                InternalLogger.Reset();
+            }
+
+            Assert.Contains("forwarder found at port 2222", writer.ToString());
         }
 
         /// <summary>

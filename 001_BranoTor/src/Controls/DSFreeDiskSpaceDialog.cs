@@ -467,6 +467,10 @@ namespace BranoTor.Controls
 				return;
 			}
 
+			// A drive change during the awaits below sets TempFilePath anew, so this search writes to
+			// the path of its own drive.
+			var tempFilePath = TempFilePath;
+
 			// The native search runs only when no cached result file exists for this drive. A
 			// later age or drive change reads the existing JSON instead. DeleteCurrentTempFile
 			// removes it after a deletion so the next search reflects the disk again.
@@ -524,7 +528,7 @@ namespace BranoTor.Controls
 
 					await Task.Run(() => FileHandler.SearchFiles(chosenDrive));
 					// Filter Files to write results to file that will be read upon next request for User
-					await Task.Run(() => FileHandler.FilterAndWriteResults(30, TempFilePath));
+					await Task.Run(() => FileHandler.FilterAndWriteResults(30, tempFilePath));
 				}
 				catch (DllNotFoundException e)
 				{
@@ -744,9 +748,8 @@ namespace BranoTor.Controls
 					SelectedFiles.Remove(removedFile);
 				}
 
-				// The check requires more than one file, so a list with a single remaining
-				// selected entry reports not all selected.
-				AllFilesSelected = Files.Count > 1 && Files.Count == SelectedFiles.Count;
+				// The check requires at least one file, so an empty list reports not all selected.
+				AllFilesSelected = Files.Count > 0 && Files.Count == SelectedFiles.Count;
 
 				UpdateDriveInformation();
 				UpdateCapacities();
@@ -810,13 +813,17 @@ namespace BranoTor.Controls
 
 				try
 				{
-					// Only ArgumentException is caught. IOException for a drive that is not ready
-					// propagates to the caller.
+					// A drive that is not ready, such as an empty removable drive, throws IOException.
 					DriveInfo driveInfo = new DriveInfo(driveName);
 					diskCapacity = driveInfo.TotalSize;
 					currentFreeSpace = driveInfo.AvailableFreeSpace;
 				}
 				catch (ArgumentException e)
+				{
+					Logging.LogError(e.Message);
+					return string.Empty;
+				}
+				catch (IOException e)
 				{
 					Logging.LogError(e.Message);
 					return string.Empty;
@@ -1040,7 +1047,7 @@ namespace BranoTor.Controls
 
 					if (isAscending)
 					{
-						if (comparison <= 0)
+						if (comparison >= 0)
 						{
 							index++;
 							continue;
@@ -1050,7 +1057,7 @@ namespace BranoTor.Controls
 						break;
 					}
 
-					if (comparison < 0)
+					if (comparison > 0)
 					{
 						insertionIndex = index;
 						break;
@@ -1062,7 +1069,7 @@ namespace BranoTor.Controls
 				// Inserting at insertionIndex keeps the list sorted at every step. In ascending
 				// mode an element equal to existing ones goes after them, so equal keys keep their
 				// original relative order. In descending mode equal keys also go after them,
-				// because the loop only stops on a strictly smaller comparison.
+				// because the loop only stops before an entry with a strictly smaller key.
 				orderedFiles.Insert(insertionIndex, file);
 				Files.RemoveAt(0);
 			}

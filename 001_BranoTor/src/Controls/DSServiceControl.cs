@@ -33,21 +33,40 @@ namespace BranoTor.Controls
         private Button? _popupButton;
         private ListBox? _elements;
         private Timer? _updateTimer;
+        private bool _isUnwired;
 
         public DSServiceControl()
         {
-            // The handler removes itself, so this cleanup runs on the first Unloaded only.
+            // Unloaded unwires the handlers and Loaded wires them again, so a row that is unloaded
+            // and loaded again without its template being reapplied keeps its popup working.
+            Loaded += DSServiceControl_Loaded;
             Unloaded += DSServiceControl_Unloaded;
+        }
+
+        /// <summary>
+        /// OnApplyTemplate wires the handlers, so only a load that follows an Unloaded wires them
+        /// again.
+        /// </summary>
+        private void DSServiceControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (_isUnwired)
+            {
+                OnApplyTemplate();
+            }
         }
 
         private void DSServiceControl_Unloaded(object sender, RoutedEventArgs e)
         {
-            Unloaded -= DSServiceControl_Unloaded;
+            _isUnwired = true;
             var window = Application.Current?.MainWindow;
             if (window != null)
             {
                 window.PreviewMouseDown -= OnPopUpCloseEventCondition;
                 window.LostKeyboardFocus -= OnPopUpCloseEventCondition;
+                if (window is MainWindow mainWindow)
+                {
+                    mainWindow.ServiceListBox.PreviewMouseWheel -= OnPopUpCloseEventCondition;
+                }
             }
             if (_infoButton != null)
             {
@@ -56,6 +75,10 @@ namespace BranoTor.Controls
             if (_elements != null)
             {
                 _elements.PreviewMouseWheel -= HandlePreviewMouseWheel;
+            }
+            if (_popupButton != null)
+            {
+                _popupButton.PreviewMouseLeftButtonDown -= PopupButton_PreviewMouseLeftButtonDown;
             }
             if (_updateTimer != null)
             {
@@ -95,6 +118,7 @@ namespace BranoTor.Controls
             // marshal to the UI dispatcher.
             _updateTimer = new Timer(1000);
             _updateTimer.Elapsed += OnUpdateTimerElapsed;
+            _isUnwired = false;
 
             var window = Application.Current?.MainWindow;
             if (window != null)

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace BranoTor.LatexFactory
 {
@@ -204,6 +205,15 @@ namespace BranoTor.LatexFactory
             }
             builder.AppendLine(@"\end{document}");
             return builder.ToString();
+        }
+
+        /// <summary>
+        /// Plain text with LaTeX's special characters written so that they print as themselves.
+        /// </summary>
+        public static string Escape(string text)
+        {
+            return text == null ? null : Regex.Replace(text, @"[\\{}$&#_%~^]", match =>
+                match.Value == @"\" ? @"\textbackslash{}" : match.Value == "~" ? @"\textasciitilde{}" : match.Value == "^" ? @"\textasciicircum{}" : @"\" + match.Value);
         }
 
         /// <summary>

@@ -314,6 +314,7 @@ namespace BranoTor.Managers
         if (processes.Length > 1 && !everySingleOneOfThem)
         {
           Logging.LogWarn("There are multiple processes started from " + executableName + ".");
+          processes.ForEach(process => process.Dispose());
           return;
         }
 
@@ -331,6 +332,10 @@ namespace BranoTor.Managers
           catch (Exception e)
           {
             Logging.LogError("Failed to kill process " + executableName + ": " + e.Message);
+          }
+          finally
+          {
+            process.Dispose();
           }
         });
       }

@@ -39,8 +39,8 @@ namespace BranoTor.Managers
     public class SiCServicesMonitorManager : DependencyObject
     {
         /// <summary>
-        /// The default collection is shared by every instance; this works only because the class is
-        /// used as a single instance.
+        /// The default collection is shared by every instance, so each instance sets its own in its
+        /// constructor.
         /// </summary>
         public static readonly DependencyProperty MonitoredServicesListProperty =
             DependencyProperty.Register(nameof(MonitoredServicesList), typeof(ObservableCollection<SiCMonitoredService>), typeof(SiCServicesMonitorManager), new FrameworkPropertyMetadata(new ObservableCollection<SiCMonitoredService>()));
@@ -90,6 +90,7 @@ namespace BranoTor.Managers
         {
             this._logDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), this._logDirectoryRelativeToAppDataFolder);
             this._serviceStatusFilePath = Path.Combine(this._logDirectory, this._serviceStatusFileName);
+            this.MonitoredServicesList = new ObservableCollection<SiCMonitoredService>();
         }
 
         public static SiCServicesMonitorManager Instance

@@ -1,6 +1,7 @@
 using BranoTor.Controls;
 using BranoTor.BrideLin.DataTypes;
 using BranoTor.BrideLin.Services;
+using BranoTor.LatexFactory;
 using BranoTor.Managers;
 using BranoTor.Toast;
 using VelbeTra;
@@ -1001,8 +1002,7 @@ namespace BranoTor.MonitoredServices
         }
 
         /// <summary>
-        /// Builds LaTeX markup for the PDF report; the values are placed inside \textbf without
-        /// escaping.
+        /// Builds LaTeX markup for the PDF report; the values are escaped and placed inside \textbf.
         /// </summary>
         public override string CreateReasonStringForPdfReport()
         {
@@ -1013,17 +1013,17 @@ namespace BranoTor.MonitoredServices
                         VelbeTraWrapper.GetStringResource(
                             "String_IDS_BrideLinStatusLoggedIn" ) );
                 // Null names become empty strings so the \textbf group is still closed.
-                builder.Append( " \\textbf{" + ( UserName ?? String.Empty ) + "} " );
+                builder.Append( " \\textbf{" + LatexDocument.Escape( UserName ?? String.Empty ) + "} " );
                 builder.Append( "\\linebreak " );
                 builder.Append( VelbeTraWrapper.GetStringResource(
                         "String_IDS_BrideLinRegisteredAs" ) );
-                builder.Append( " \\textbf{" + ( _serviceStatus?.DeviceName ?? String.Empty ) + "} " );
+                builder.Append( " \\textbf{" + LatexDocument.Escape( _serviceStatus?.DeviceName ?? String.Empty ) + "} " );
                 builder.Append( "\\linebreak " );
                 builder.Append(
                         string.Format(
                             VelbeTraWrapper.GetStringResource(
                                     "String_IDS_BrideLinStatusFlyout" ),
-                            "\\textbf{" + ( ConnectedRegion ?? String.Empty ) + "}" ) );
+                            "\\textbf{" + LatexDocument.Escape( ConnectedRegion ?? String.Empty ) + "}" ) );
                 return builder.ToString();
             }
             return base.CreateReasonStringForPdfReport();
@@ -1125,7 +1125,7 @@ namespace BranoTor.MonitoredServices
                             }
                             else
                             {
-                                TimeOfLastAssetRegistrationAttempt = TimeOfLastAssetRegistrationAttempt ?? DateTime.UtcNow;
+                                TimeOfLastAssetRegistrationAttempt = DateTime.UtcNow;
                             }
                         }
                     }

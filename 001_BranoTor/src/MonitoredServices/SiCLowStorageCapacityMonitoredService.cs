@@ -58,7 +58,9 @@ namespace BranoTor.MonitoredServices
             // The main window is shown first because the dialog is centered on its owner.
             if (!Application.Current.MainWindow.IsVisible) Application.Current.MainWindow.Show();
 
-            // A new dialog is created on every call, replacing any reference held in DialogWindow.
+            // A dialog that is still open is kept, so a repeated call opens no second one.
+            if (this.DialogWindow != null && this.DialogWindow.IsVisible)
+                return;
             this.DialogWindow = new SiCModalWindow()
             {
                 Title = VelbeTra.VelbeTraWrapper.GetStringResource("String_IDS_FreeDiskSpaceDialogTitle").ToUpper(),
@@ -69,16 +71,14 @@ namespace BranoTor.MonitoredServices
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            if (this.DialogWindow.IsActive)
-                return;
             this.DialogWindow.Show();
         }
         /// <summary>
-        /// Closes only an active dialog; the reference is cleared only in that case.
+        /// Closes the dialog, whether or not it has the focus, and clears the reference.
         /// </summary>
         public void CloseDialogWindow()
         {
-            if(this.DialogWindow != null && this.DialogWindow.IsActive)
+            if(this.DialogWindow != null)
             {
                 this.DialogWindow.Close();
                 this.DialogWindow = null;

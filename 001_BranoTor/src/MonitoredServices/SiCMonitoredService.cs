@@ -1,3 +1,4 @@
+using BranoTor.LatexFactory;
 using BranoTor.Managers;
 using Newtonsoft.Json;
 using SiControls.Commands;
@@ -541,8 +542,8 @@ namespace BranoTor.MonitoredServices
         }
 
         /// <summary>
-        /// Builds LaTeX for the report: failed elements in bold, an empty description gives
-        /// \newline and any other gives \linebreak; returns null if building fails.
+        /// Builds LaTeX for the report: escaped descriptions, failed elements in bold, an empty
+        /// description gives \newline and any other gives \linebreak; returns null if building fails.
         /// </summary>
         public virtual string CreateReasonStringForPdfReport()
         {
@@ -556,7 +557,7 @@ namespace BranoTor.MonitoredServices
                         reasonString.Append(@"\textbf{");
                     }
 
-                    reasonString.Append(monitoredElement.Description);
+                    reasonString.Append(LatexDocument.Escape(monitoredElement.Description));
 
                     if (monitoredElement.ElementFailed)
                     {

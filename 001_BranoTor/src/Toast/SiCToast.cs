@@ -77,7 +77,7 @@ namespace BranoTor.Toast
             RaiseEvent(new RoutedEventArgs(SiCToast.ToastCloseInvokedEvent));
 
             // Give external listeners time to react to the close event.
-            await Task.Delay(TimeSpan.Zero);
+            await Task.Yield();
             RaiseEvent(new RoutedEventArgs(SiCToast.ToastClosedEvent));
 
         }

@@ -13,6 +13,8 @@ namespace BranoTor.Tests.BrideLin
             "-case_guid=0f8fad5b-d9cb-469f-a165-70867728950e -fn=\"Ann Marie\" -ln=\"O\\\"Neil\" -bd=1980-2-3 -dentist=\"Dr Who\"")]
         [InlineData("{'software_GUID':'sw','patient_id':'P 1','first_name':' ','dentist':'C:\\\\a b\\\\'}",
             " -id=\"P 1\" -dentist=\"C:\\a b\\\\\"")]
+        [InlineData("{'software_GUID':'sw','patient_id':'P1','first_name':'Ann\\tMarie'}",
+            " -fn=\"Ann\tMarie\" -id=P1")]
         [InlineData("{'software_GUID':'sw','patient_id':'a\\\\\"b'}",
             " -id=\"a\\\\\\\"b\"")]
         public void RequestBecomesCommandLineArguments(string json, string expected)

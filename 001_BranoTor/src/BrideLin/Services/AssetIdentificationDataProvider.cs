@@ -213,9 +213,7 @@ namespace BranoTor.BrideLin.Services
             // has been fetched anew.
             IDictionary<string, string> newData = GetAssetIdentificationData();
             AssetIdentificationDataChangedEventArgs eventArgs = new AssetIdentificationDataChangedEventArgs {OldData = oldData, NewData = newData};
-            // Invoke throws a NullReferenceException if nobody subscribed, and this runs on a pool
-            // task, so the exception stays on that task.
-            OnAssetIdentificationDataChanged.Invoke(this, eventArgs);
+            OnAssetIdentificationDataChanged?.Invoke(this, eventArgs);
         }
 
         private void HandlePotentialCameraChange()
@@ -235,7 +233,7 @@ namespace BranoTor.BrideLin.Services
             ScanDeviceData = scanDeviceData;
             IDictionary<string, string> newData = GetAssetIdentificationData();
             AssetIdentificationDataChangedEventArgs eventArgs = new AssetIdentificationDataChangedEventArgs {OldData= oldData, NewData = newData};
-            OnAssetIdentificationDataChanged.Invoke(this, eventArgs);
+            OnAssetIdentificationDataChanged?.Invoke(this, eventArgs);
         }
         #endregion
 

@@ -67,7 +67,7 @@ namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
             if (string.IsNullOrWhiteSpace(participationEnabled) == false)
             {
                 NLog.Common.InternalLogger.Info("Using ParticipationEnabled from app.config: " + participationEnabled);
-                _participationEnabled = true;
+                _participationEnabled = string.Equals(participationEnabled, "true", StringComparison.OrdinalIgnoreCase) || participationEnabled == "1";
             }
 
             if (!ParticipateInSoftwareImprovement())

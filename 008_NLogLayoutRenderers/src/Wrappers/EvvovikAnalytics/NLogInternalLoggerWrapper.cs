@@ -42,7 +42,7 @@ namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
 
         public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
         {
-            NLog.Common.InternalLogger.Log(mapLogLevel(logLevel), string.Format("evendId: {0}. Exception: {1}.", eventId, exception));
+            NLog.Common.InternalLogger.Log(mapLogLevel(logLevel), string.Format("evendId: {0}. {1} Exception: {2}.", eventId, formatter(state, exception), exception));
         }
 
         private NLog.LogLevel mapLogLevel(Microsoft.Extensions.Logging.LogLevel logLevel)

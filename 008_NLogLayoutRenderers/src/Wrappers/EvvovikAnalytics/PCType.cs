@@ -10,7 +10,7 @@ namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
 
         public PCType()
         {
-            Process p = new Process
+            using Process p = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -22,9 +22,10 @@ namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
                 }
             };
             p.Start();
+            using var output = p.StandardOutput;
 
             string line;
-            while ((line = p.StandardOutput.ReadLine()) != null)
+            while ((line = output.ReadLine()) != null)
             {
                 if (string.IsNullOrWhiteSpace(line))
                 {
@@ -41,6 +42,7 @@ namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
                 if (keyvalue[0] == "IdentifyingNumber")
                     IdentifyingNumber = keyvalue[1];
             }
+            p.WaitForExit();
         }
     }
 }

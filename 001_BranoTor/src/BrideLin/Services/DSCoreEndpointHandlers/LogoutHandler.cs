@@ -39,7 +39,16 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
 
                 brideLinService?.ResetNotificationTimer();
 
-                await brideLinService?.UpdateAccountInfo(true);
+                // The delegate is async void, so a failure is logged here instead of reaching the
+                // dispatcher as an unhandled exception.
+                try
+                {
+                    await brideLinService.UpdateAccountInfo(true);
+                }
+                catch (Exception e)
+                {
+                    LogError($"Account update after logout failed: {e.Message}");
+                }
 
             }), DispatcherPriority.Normal);
             

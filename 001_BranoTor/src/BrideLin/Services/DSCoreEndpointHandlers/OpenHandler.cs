@@ -270,7 +270,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
             {
                 UseShellExecute = true
             };
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo = processStartInfo
             };
@@ -348,6 +348,11 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
 
                 var fileNameBase = Guid.NewGuid().ToString();
                 var fileName = fileNameBase + "." + fileExtension;
+                // An extension with folder parts would place the file outside the download directory.
+                if (Path.GetFileName(fileName) != fileName)
+                {
+                    return null;
+                }
                 return Path.Combine(DownloadDirectory, fileName);
             }
             catch (Exception ex)

@@ -119,7 +119,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
             {
                 UseShellExecute = true
             };
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo = startInfo
             };
@@ -189,9 +189,9 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
                     return null;
                 }
 
-                // Only values with spaces or quotes get quoted; other characters pass through
+                // Only values with white space or quotes get quoted; other characters pass through
                 // unchanged.
-                bool requiresEscaping = y.Contains(' ') || y.Contains('"');
+                bool requiresEscaping = y.Any(char.IsWhiteSpace) || y.Contains('"');
                 if (!requiresEscaping)
                 {
                     return y;
