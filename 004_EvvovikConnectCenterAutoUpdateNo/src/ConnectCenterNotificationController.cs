@@ -10,7 +10,8 @@ namespace Evvovik.ConnectCenter.AutoUpdate.NotificationController
 {
 	/// <summary>
 	/// Sends one start notification per call to the local auto-update service over a named pipe;
-	/// each call builds its own channel factory and channel and leaves both open.
+	/// each call builds its own channel factory and channel and closes both after the call, or
+	/// aborts them when it fails.
 	/// </summary>
 	internal class ConnectCenterNotificationController : IConnectCenterNotificationHelper
 	{
@@ -33,7 +34,17 @@ namespace Evvovik.ConnectCenter.AutoUpdate.NotificationController
 			// settings are absent from it.
 			var payload = CreateJsonPayload(startedAsNovaPlugin);
 
-			channel.NovaApplicationStarted(applicationName, applicationVersion, applicationBaseDirectory, uiCinfo, payload);
+			try
+			{
+				channel.NovaApplicationStarted(applicationName, applicationVersion, applicationBaseDirectory, uiCinfo, payload);
+				// Closing the factory also closes the channel it created.
+				remoteChannelFactory.Close();
+			}
+			catch
+			{
+				remoteChannelFactory.Abort();
+				throw;
+			}
 		}
 
 		public void NotifyAutoUpdateAboutApplicationStart(ConnectCenterNotificationContext context)
@@ -52,7 +63,16 @@ namespace Evvovik.ConnectCenter.AutoUpdate.NotificationController
 			var payload = CreateJsonPayload(context);
 
 			// ApplicationVersion must be set, because ToString is called on it here.
-			channel.NovaApplicationStarted(context.ApplicationName, context.ApplicationVersion.ToString(), context.ApplicationBaseDirectory, uiCinfo, payload);
+			try
+			{
+				channel.NovaApplicationStarted(context.ApplicationName, context.ApplicationVersion.ToString(), context.ApplicationBaseDirectory, uiCinfo, payload);
+				remoteChannelFactory.Close();
+			}
+			catch
+			{
+				remoteChannelFactory.Abort();
+				throw;
+			}
 		}
 
 		internal string CreateJsonPayload(bool startedAsNovaPlugin)

@@ -89,10 +89,10 @@ namespace SharedUtility
       Assembly assembly = callingAssembly ?? System.Reflection.Assembly.GetCallingAssembly();
       try
       {
-        // FileMode.Create truncates an existing destination; the file is opened before the stream
-        // is used, so a missing resource can leave it empty.
+        // FileMode.Create truncates an existing destination, so the file is opened only for a
+        // resource that exists; a missing one throws at CopyTo and leaves the destination as it was.
         using (Stream stream = assembly.GetManifestResourceStream(source))
-        using (FileStream fs = new FileStream(destination, System.IO.FileMode.Create, FileAccess.Write))
+        using (FileStream fs = stream == null ? null : new FileStream(destination, System.IO.FileMode.Create, FileAccess.Write))
         {
           stream.CopyTo(fs);
         }

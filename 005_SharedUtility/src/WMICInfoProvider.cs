@@ -185,6 +185,9 @@ namespace SharedUtility
         Logging.LogError(ex.Message, "");
       }
 
+      // Also closes the redirected output and releases the process handle.
+      process.Dispose();
+
       process = new Process()
       {
         StartInfo = new ProcessStartInfo()
@@ -216,6 +219,8 @@ namespace SharedUtility
       {
         Logging.LogError(ex.Message, "");
       }
+
+      process.Dispose();
     }
   }
 }

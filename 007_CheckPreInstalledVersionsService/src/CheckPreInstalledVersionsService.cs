@@ -29,7 +29,10 @@ namespace CheckPreInstalledVersionsService
     public class CheckPreInstalledVersionsService : ServiceBase
     {
         private Timer _logTimer;
-        private long _setLogFrequencySeconds;
+        /// <summary>
+        /// Starts at the default interval, so the timer can start even when no configuration is read.
+        /// </summary>
+        private long _setLogFrequencySeconds = CommonResources.GetConfigurationDefaultValueLogInterval(_serviceType);
         private long _setNewLogFileFrequencyDays;
 
         private string _configFilePath;
@@ -67,7 +70,8 @@ namespace CheckPreInstalledVersionsService
             try
             {
                 // If anything in this block throws, the configuration fields keep their defaults
-                // of zero and false, and the service still goes on to OnFirstStart.
+                // (the default log interval, otherwise zero and false), and the service still goes
+                // on to OnFirstStart.
                 _configFilePath = CommonResources.GetConfigurationFilePath(_serviceType);
                 var config = PrepareConfigFile(false);
                 if (config != null)
@@ -487,13 +491,21 @@ namespace CheckPreInstalledVersionsService
         }
 
         /// <summary>
-        /// This is async void, so an exception from LogResults is not caught here.
+        /// This is async void, so an exception from LogResults is caught and logged here, as
+        /// OnFirstStart does, instead of ending the service.
         /// </summary>
         private async void OnLogTimerElapsed(object sender, ElapsedEventArgs e)
         {
             CheckConfig();
 
-            await LogResults();
+            try
+            {
+                await LogResults();
+            }
+            catch (Exception ex)
+            {
+                Logging.LogError(ex.Message);
+            }
         }
 
         private string GetCheckResultDescription(ServiceStatus status)

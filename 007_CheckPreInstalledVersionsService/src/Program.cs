@@ -92,9 +92,16 @@ namespace CheckPreInstalledVersionsService
                     Console.WriteLine("Stopping Service...");
                     installedService.Stop();
 
-                    // A timeout here throws System.ServiceProcess.TimeoutException, which is not
-                    // caught, so the status check below only sees a stopped service.
-                    installedService.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
+                    // A timeout here throws System.ServiceProcess.TimeoutException; it is caught, so
+                    // the status check below reports the failure.
+                    try
+                    {
+                        installedService.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
+                    }
+                    catch (System.ServiceProcess.TimeoutException)
+                    {
+                    }
+
                     if (installedService.Status == ServiceControllerStatus.Stopped)
                     {
                         Console.WriteLine("Service was successfully stopped");

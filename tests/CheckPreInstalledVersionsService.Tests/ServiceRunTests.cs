@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -69,6 +70,43 @@ namespace CheckPreInstalledVersionsService.Tests
             Assert.NotNull(_fixture.WaitForMessage(message => message.Notifications.Count == 0));
             // Lets a tick that was already running finish before the next test.
             Thread.Sleep(TimeSpan.FromSeconds(2));
+        }
+
+        [Fact]
+        public void TimerTick_FailingCheck_ServiceKeepsRunning()
+        {
+            WriteConfig(logIntervalSeconds: 1);
+            // A file where the log folder belongs makes every check fail.
+            var logPath = CommonResources.GetConfigurationLogsPath(_serviceType);
+            Directory.CreateDirectory(Path.GetDirectoryName(logPath));
+            File.WriteAllText(logPath, string.Empty);
+
+            // Started as the README starts it, since the test host swallows exceptions on pool threads.
+            var exe = typeof(Service).Assembly.Location;
+            var lockFile = Path.Combine(Environment.GetEnvironmentVariable("ProgramData"), "service.lock");
+            using (var service = Process.Start(new ProcessStartInfo("mono-service", $"--no-daemon -l:{lockFile} {Path.GetFileName(exe)}") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) }))
+            {
+                var exited = service.WaitForExit(5000);
+                if (!exited)
+                {
+                    service.Kill();
+                }
+
+                Assert.False(exited, "service ended");
+            }
+        }
+
+        [Fact]
+        public void Start_UnreadableConfig_ChecksWithTheDefaultInterval()
+        {
+            WriteConfig();
+            // A config file that lacks a setting cannot be read.
+            var configFile = CommonResources.GetConfigurationFilePath(_serviceType);
+            File.WriteAllText(configFile, File.ReadAllText(configFile).Replace("\"LogIntervalSeconds\"", "\"Unknown\""));
+
+            _fixture.StartService();
+
+            Assert.Equal(ServiceStatus.Warning, _fixture.WaitForMessage().Status);
         }
     }
 }

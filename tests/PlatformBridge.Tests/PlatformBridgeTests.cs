@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.IO.Pipes;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -20,6 +22,8 @@ namespace PlatformBridge.Tests
             var server = new NamedPipeServer(pipeName, 1, userHandlesDisconnect: true);
             server.RequestReceived += (sender, args) =>
             {
+                if (args.Request == "fail")
+                    throw new InvalidOperationException();
                 var stream = (NamedPipeServerStream)sender;
                 stream.WriteAllText("reply to " + args.Request);
                 server.SignalConnectionCanBeClosed(stream);
@@ -27,6 +31,16 @@ namespace PlatformBridge.Tests
             Assert.Equal(1, server.Start());
             try
             {
+                // An empty request and a handler that throws must each leave the only instance free
+                // for the next client.
+                foreach (var request in new[] { "", "fail" })
+                {
+                    using (var client = new NamedPipeClient(pipeName))
+                    {
+                        Assert.True(await client.ConnectAsync(TimeSpan.FromSeconds(5)));
+                        Assert.True(await client.SendRequestAsync(request));
+                    }
+                }
                 using (var client = new NamedPipeClient(pipeName))
                 {
                     Assert.True(await client.ConnectAsync(TimeSpan.FromSeconds(5)));
@@ -37,6 +51,63 @@ namespace PlatformBridge.Tests
             finally
             {
                 server.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task ReadAllTextReturnsEachMessageWhole()
+        {
+            // A message that fills the 2048-byte buffer ends without waiting for more data.
+            Task<string> reading;
+            foreach (var length in new[] { 2047, 2048 })
+            {
+                var written = new MemoryStream();
+                written.WriteAllText(new string('x', length));
+                var waitingPipe = new GatedStream(written.ToArray(), written.Length);
+                reading = Task.Run(() => waitingPipe.ReadAllText());
+                try
+                {
+                    Assert.Same(reading, await Task.WhenAny(reading, Task.Delay(TimeSpan.FromSeconds(5))));
+                    Assert.Equal(new string('x', length), await reading);
+                }
+                finally
+                {
+                    waitingPipe.Open.Set();
+                }
+            }
+
+            // A read that waits in the middle of a character does not disturb a read of another
+            // stream on another thread.
+            var text = new string('a', 2047) + "\u00e9";
+            var slowPipe = new GatedStream(Encoding.UTF8.GetBytes(text), 2048);
+            reading = Task.Run(() => slowPipe.ReadAllText());
+            Assert.True(slowPipe.Reached.Wait(TimeSpan.FromSeconds(5)));
+            Assert.Equal("\u00e9", new MemoryStream(Encoding.UTF8.GetBytes("\u00e9")).ReadAllText());
+            slowPipe.Open.Set();
+            Assert.Equal(text, await reading);
+        }
+
+        /// <summary>
+        /// Hands out its bytes up to the gate, then waits for Open before the rest, as a pipe does
+        /// while its writer is busy.
+        /// </summary>
+        private class GatedStream : MemoryStream
+        {
+            private readonly long _gate;
+
+            public ManualResetEventSlim Reached { get; } = new ManualResetEventSlim();
+            public ManualResetEventSlim Open { get; } = new ManualResetEventSlim();
+
+            public GatedStream(byte[] bytes, long gate) : base(bytes) { _gate = gate; }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (Position == _gate)
+                {
+                    Reached.Set();
+                    Open.Wait();
+                }
+                return base.Read(buffer, offset, count);
             }
         }
 

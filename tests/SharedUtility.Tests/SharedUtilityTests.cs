@@ -22,15 +22,38 @@ namespace SharedUtility.Tests
 {
     public class ServiceMessagingTests
     {
+        private static async Task<bool> SendAsync(string json, TimeSpan connectTimeout)
+        {
+            using (var client = new NamedPipeClient(SiCServiceMessaging.PipeName, PipeDirection.Out))
+            {
+                var payload = Encoding.UTF8.GetBytes(json);
+                return await client.ConnectAsync(connectTimeout) && await client.SendRequestAsync(() => BitConverter.GetBytes(payload.Length).Concat(payload).ToArray());
+            }
+        }
+
         [Fact]
         public async Task StatusMessageFromAServiceReachesMessageReceived()
         {
+            // A pipe of its own, so that no other listener answers on it.
+            SiCServiceMessaging.PipeName = "SharedUtility-Tests-" + Guid.NewGuid().ToString("N");
             var received = new TaskCompletionSource<string>();
             var messaging = SiCServiceMessaging.Instance;
+            var failed = new SemaphoreSlim(0);
+            EventHandler<MessageReceivedEventArgs> failing = (sender, args) => { failed.Release(); throw new InvalidOperationException(); };
+            messaging.MessageReceived += failing;
             EventHandler<MessageReceivedEventArgs> handler = (sender, args) => received.TrySetResult(args.Message);
             messaging.MessageReceived += handler;
             try
             {
+                // A subscriber that throws costs no listener: after more such messages than the five
+                // listeners, the status message below still arrives.
+                for (int i = 0; i < 6; i++)
+                {
+                    Assert.True(await SendAsync("{}", TimeSpan.FromSeconds(10)), "send " + i);
+                    Assert.True(await failed.WaitAsync(TimeSpan.FromSeconds(10)), "received " + i);
+                }
+                messaging.MessageReceived -= failing;
+
                 var message = new SiCServiceMessage
                 {
                     ServiceType = 1,
@@ -64,6 +87,9 @@ namespace SharedUtility.Tests
                 messaging.MessageReceived -= handler;
                 messaging.RequestStop();
             }
+
+            // RequestStop also ends the listeners that replaced the used ones.
+            Assert.False(await SendAsync("{}", TimeSpan.FromSeconds(2)), "listening after stop");
         }
     }
 

@@ -16,6 +16,7 @@ namespace SharedUtility.Messaging
     private NamedPipeServerStream[] _namedPipeServers;
 
     private static SiCServiceMessaging _instance;
+    private static readonly object _instanceLock = new object();
     private SiCServiceMessaging()
     {
       _namedPipeServers = new NamedPipeServerStream[_serverCount];
@@ -24,9 +25,9 @@ namespace SharedUtility.Messaging
         // Every instance is created with the same maximum count; the pipe name is shared by all of
         // them.
         NamedPipeServerStream pipe = GetNamedPipeServerStream(_serverCount);
-        pipe.BeginWaitForConnection(new AsyncCallback(WaitForConnectionCallBack), pipe);
-
+        // Stored before it waits, so that the callback finds its slot for the replacement.
         _namedPipeServers[i] = pipe;
+        pipe.BeginWaitForConnection(new AsyncCallback(WaitForConnectionCallBack), pipe);
       }
     }
 
@@ -34,11 +35,14 @@ namespace SharedUtility.Messaging
     {
       get
       {
-        // The instance is created lazily with no lock, so concurrent first calls could each build
-        // a set of pipe servers.
-        if (_instance == null)
+        // The instance is created lazily under a lock, so concurrent first calls build only one set
+        // of pipe servers.
+        lock (_instanceLock)
         {
-          InitInstance();
+          if (_instance == null)
+          {
+            InitInstance();
+          }
         }
 
         return _instance;
@@ -69,15 +73,20 @@ namespace SharedUtility.Messaging
       {
         _stopRequested = true;
 
-        for (int i = 0; i < _serverCount; i++)
+        // Under the lock that a replacement server is stored with, so none is added after these
+        // are disposed.
+        lock (_namedPipeServers)
         {
-          NamedPipeServerStream pipeServerStream = _namedPipeServers[i];
-          if (pipeServerStream.IsConnected)
+          for (int i = 0; i < _serverCount; i++)
           {
-            pipeServerStream.Disconnect();
-          }
+            NamedPipeServerStream pipeServerStream = _namedPipeServers[i];
+            if (pipeServerStream.IsConnected)
+            {
+              pipeServerStream.Disconnect();
+            }
 
-          pipeServerStream.Dispose();
+            pipeServerStream.Dispose();
+          }
         }
       }
     }
@@ -92,27 +101,41 @@ namespace SharedUtility.Messaging
           NamedPipeServerStream pipeServerStream = (NamedPipeServerStream)ar.AsyncState;
           if (pipeServerStream != null)
           {
-            pipeServerStream.EndWaitForConnection(ar);
-            if (pipeServerStream.IsConnected)
+            try
             {
-              SiCStreamString streamString = new SiCStreamString(pipeServerStream);
-              string message = streamString.ReadString();
-              if (!string.IsNullOrWhiteSpace(message))
+              pipeServerStream.EndWaitForConnection(ar);
+              if (pipeServerStream.IsConnected)
               {
-                var eventArgs = new MessageReceivedEventArgs()
+                SiCStreamString streamString = new SiCStreamString(pipeServerStream);
+                string message = streamString.ReadString();
+                if (!string.IsNullOrWhiteSpace(message))
                 {
-                  Message = message
-                };
+                  var eventArgs = new MessageReceivedEventArgs()
+                  {
+                    Message = message
+                  };
 
-                OnMessageReceived(eventArgs);
+                  OnMessageReceived(eventArgs);
+                }
               }
-
+            }
+            finally
+            {
               // the instances are not re-used because the message size might differ
               pipeServerStream.Close();
-              // The replacement keeps five listeners available once each connection has been
-              // handled.
-              pipeServerStream = GetNamedPipeServerStream(_serverCount);
-              pipeServerStream.BeginWaitForConnection(new AsyncCallback(WaitForConnectionCallBack), pipeServerStream);
+              // The replacement takes the closed instance's place, so five listeners stay available
+              // once each connection has been handled, also when the message could not be read or a
+              // handler threw, and RequestStop disposes it with the others.
+              lock (_namedPipeServers)
+              {
+                if (!_stopRequested)
+                {
+                  int index = Array.IndexOf(_namedPipeServers, pipeServerStream);
+                  pipeServerStream = GetNamedPipeServerStream(_serverCount);
+                  _namedPipeServers[index] = pipeServerStream;
+                  pipeServerStream.BeginWaitForConnection(new AsyncCallback(WaitForConnectionCallBack), pipeServerStream);
+                }
+              }
             }
           }
         }

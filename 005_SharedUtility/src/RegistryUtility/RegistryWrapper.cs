@@ -249,7 +249,7 @@ namespace SharedUtility.RegistryUtility
             {
                 // WMI registry events cannot watch HKEY_CURRENT_USER, so the query targets
                 // HKEY_USERS with the current user's SID as the first path segment.
-                WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
+                using WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
                 // WQL string literals need backslashes doubled and single quotes escaped, so
                 // "Software\A" becomes "Software\\A".
                 query = $@"SELECT * FROM {eventType} WHERE Hive='{RegistrySections.Users.AsString()}' AND KeyPath='{currentIdentity.User.Value}\\{path.Replace(@"\", @"\\").Replace("'", @"\'")}'";

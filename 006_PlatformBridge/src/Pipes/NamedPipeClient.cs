@@ -80,9 +80,7 @@ namespace PlatformBridge.Pipes
             try { buffer = requestBuilder(); }
             catch (Exception) { return false; }
 
-            // The token is not passed to WriteAsync, so this write can still complete after the
-            // timeout has returned false.
-            return await TimeoutHelper.AttemptCallWithTimeoutAsync(timeout, ct => ClientStream.WriteAsync(buffer, 0, buffer.Length));
+            return await TimeoutHelper.AttemptCallWithTimeoutAsync(timeout, ct => ClientStream.WriteAsync(buffer, 0, buffer.Length, ct));
         }
 
         public async Task<string> ReceiveResponseAsync()

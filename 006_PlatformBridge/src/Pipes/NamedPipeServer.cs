@@ -149,7 +149,7 @@ namespace PlatformBridge.Pipes
         /// <summary>
         /// Callback for a new connection: read one request, raise the event, then recycle the
         /// instance unless the user owns the disconnect. Every exception is swallowed, because this
-        /// runs on a thread-pool callback.
+        /// runs on a thread-pool callback, and the instance is recycled after it as well.
         /// </summary>
         private void HandleRequest(IAsyncResult asyncOperation)
         {
@@ -176,9 +176,9 @@ namespace PlatformBridge.Pipes
                     RequestReceived?.Invoke(serverStream, args);
                 }
 
-                // If no handler is attached, the server disconnects itself even when
-                // UserHandlesDisconnect is set, so the instance is not left hanging.
-                if (UserHandlesDisconnect && RequestReceived?.GetInvocationList()?.Length > 0)
+                // If no handler is attached or the request was empty, the server disconnects itself
+                // even when UserHandlesDisconnect is set, so the instance is not left hanging.
+                if (UserHandlesDisconnect && !string.IsNullOrEmpty(request) && RequestReceived?.GetInvocationList()?.Length > 0)
                     return;
 
                 serverStream.Disconnect();
@@ -187,6 +187,15 @@ namespace PlatformBridge.Pipes
             }
             catch (Exception)
             {
+                // Disconnect throws when no client is connected, so its failure is ignored.
+                // On a stream closed by Stop the re-arm throws again and ends here.
+                try
+                {
+                    try { serverStream.Disconnect(); }
+                    catch (Exception) { }
+                    serverStream.BeginWaitForConnection(HandleRequest, serverStream);
+                }
+                catch (Exception) { }
             }
         }
 

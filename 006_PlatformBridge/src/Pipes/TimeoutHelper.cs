@@ -137,24 +137,26 @@ namespace PlatformBridge.Pipes
 
             using (var cts = new CancellationTokenSource(timeout))
             {
+                T result = null;
                 try
                 {
                     var cancellationToken = cts.Token;
 
-                    var result = await asyncCall(cancellationToken);
+                    result = await asyncCall(cancellationToken);
 
                     cancellationToken.ThrowIfCancellationRequested();
-
-                    finishedDelegate?.Invoke(result);
                 }
                 catch (OperationCanceledException)
                 {
-                    finishedDelegate?.Invoke(null);
+                    result = null;
                 }
                 catch (Exception)
                 {
-                    finishedDelegate?.Invoke(null);
+                    result = null;
                 }
+
+                // Called outside the try, so an exception from it does not lead to a second call.
+                finishedDelegate?.Invoke(result);
             }
         }
     }

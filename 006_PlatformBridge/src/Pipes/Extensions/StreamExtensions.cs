@@ -6,15 +6,16 @@ using System.Threading.Tasks;
 namespace PlatformBridge.Pipes.Extensions
 {
     /// <summary>
-    /// UTF-8 text helpers for pipe streams. A read ends at the first chunk shorter than the buffer.
+    /// UTF-8 text helpers for pipe streams. A read ends at the first chunk shorter than the buffer,
+    /// or at the end mark that every write appends.
     /// </summary>
     public static class StreamExtensions
     {
         /// <summary>
-        /// A single decoder shared by all streams and threads. It keeps a split multi-byte
-        /// character between calls, so concurrent reads can corrupt each other's text.
+        /// Ends every message written here. The byte never occurs in UTF-8 text, so a read can tell
+        /// a message of an exact multiple of the buffer size from one that goes on.
         /// </summary>
-        private static Decoder Decoder { get; } = Encoding.UTF8.GetDecoder();
+        private const byte EndMark = 0xFF;
 
         public static string ReadAllText(this Stream stream)
         {
@@ -22,20 +23,21 @@ namespace PlatformBridge.Pipes.Extensions
                 return string.Empty;
 
             int receivedBytes;
-            // With a 2048-byte buffer, a message of exactly 2048 bytes makes the loop read again
-            // and block until more data arrives or the pipe closes.
             var buffer = new byte[2048];
             var resultBuilder = new StringBuilder();
+            // One decoder per read, as it keeps a split multi-byte character between chunks.
+            var decoder = Encoding.UTF8.GetDecoder();
 
             do
             {
                 try
                 {
                     receivedBytes = stream.Read(buffer, 0, buffer.Length);
+                    var textBytes = receivedBytes > 0 && buffer[receivedBytes - 1] == EndMark ? receivedBytes - 1 : receivedBytes;
 
-                    var resultWrittenBuffer = new char[Decoder.GetCharCount(buffer, 0, receivedBytes)];
+                    var resultWrittenBuffer = new char[decoder.GetCharCount(buffer, 0, textBytes)];
 
-                    Decoder.GetChars(buffer, 0, receivedBytes, resultWrittenBuffer, 0);
+                    decoder.GetChars(buffer, 0, textBytes, resultWrittenBuffer, 0);
 
                     resultBuilder.Append(resultWrittenBuffer);
                 }
@@ -45,7 +47,7 @@ namespace PlatformBridge.Pipes.Extensions
                     // string.
                     return string.Empty;
                 }
-            } while (receivedBytes > 0 && receivedBytes >= buffer.Length);
+            } while (receivedBytes > 0 && receivedBytes >= buffer.Length && buffer[receivedBytes - 1] != EndMark);
 
             return resultBuilder.ToString();
         }
@@ -61,35 +63,39 @@ namespace PlatformBridge.Pipes.Extensions
                 int receivedBytes;
                 var buffer = new byte[2048];
                 var resultBuilder = new StringBuilder();
+                var decoder = Encoding.UTF8.GetDecoder();
 
                 do
                 {
                     receivedBytes = await stream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
+                    var textBytes = receivedBytes > 0 && buffer[receivedBytes - 1] == EndMark ? receivedBytes - 1 : receivedBytes;
 
-                    var resultWrittenBuffer = new char[Decoder.GetCharCount(buffer, 0, receivedBytes)];
+                    var resultWrittenBuffer = new char[decoder.GetCharCount(buffer, 0, textBytes)];
 
-                    Decoder.GetChars(buffer, 0, receivedBytes, resultWrittenBuffer, 0);
+                    decoder.GetChars(buffer, 0, textBytes, resultWrittenBuffer, 0);
 
                     resultBuilder.Append(resultWrittenBuffer);
-                } while (receivedBytes > 0 && receivedBytes >= buffer.Length);
+                } while (receivedBytes > 0 && receivedBytes >= buffer.Length && buffer[receivedBytes - 1] != EndMark);
 
                 return resultBuilder.ToString();
             });
         }
 
-        public static void WriteAllText(this Stream stream, string text)
+        /// <summary>
+        /// Returns false if the text is null or the write fails.
+        /// </summary>
+        public static bool WriteAllText(this Stream stream, string text)
         {
             if (stream is null)
-                return;
+                return false;
 
             try
             {
-                // A null text throws inside GetBytes. That exception is swallowed along with any
-                // write error.
-                var buffer = Encoding.UTF8.GetBytes(text);
+                var buffer = WithEndMark(Encoding.UTF8.GetBytes(text));
                 stream.Write(buffer, 0, buffer.Length);
+                return true;
             }
-            catch (Exception) { }
+            catch (Exception) { return false; }
         }
 
         public static async Task<bool> WriteAllTextAsync(this Stream stream, string text, TimeSpan timeout)
@@ -98,9 +104,20 @@ namespace PlatformBridge.Pipes.Extensions
                 return false;
 
             // A null text throws here, before the timeout wrapper is reached.
-            var buffer = Encoding.UTF8.GetBytes(text);
+            var buffer = WithEndMark(Encoding.UTF8.GetBytes(text));
 
             return await TimeoutHelper.AttemptCallWithTimeoutAsync(timeout, ct => stream.WriteAsync(buffer, 0, buffer.Length, ct));
+        }
+
+        /// <summary>
+        /// Appends EndMark, so that the message goes out in one write.
+        /// </summary>
+        private static byte[] WithEndMark(byte[] textBytes)
+        {
+            var buffer = new byte[textBytes.Length + 1];
+            textBytes.CopyTo(buffer, 0);
+            buffer[textBytes.Length] = EndMark;
+            return buffer;
         }
     }
 }
