@@ -349,10 +349,10 @@ namespace BranoTor
                 {
                     rootObject = JsonConvert.DeserializeObject<ConfigObject>(fileContent);
                 }
-                catch (JsonSerializationException)
+                catch (JsonException)
                 {
                     // A missing property or a value of another type leaves rootObject null, so the
-                    // file is read below as strings.
+                    // file is read below as strings; text that is no JSON fails there as well.
                 }
 
                 // Re-usable local function:
