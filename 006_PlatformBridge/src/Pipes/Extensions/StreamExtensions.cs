@@ -22,18 +22,19 @@ namespace PlatformBridge.Pipes.Extensions
             if (stream is null)
                 return string.Empty;
 
-            int receivedBytes;
+            int receivedBytes, textBytes;
             var buffer = new byte[2048];
             var resultBuilder = new StringBuilder();
             // One decoder per read, as it keeps a split multi-byte character between chunks.
             var decoder = Encoding.UTF8.GetDecoder();
 
+            // Only a full chunk of text without the end mark is followed by more.
             do
             {
                 try
                 {
                     receivedBytes = stream.Read(buffer, 0, buffer.Length);
-                    var textBytes = receivedBytes > 0 && buffer[receivedBytes - 1] == EndMark ? receivedBytes - 1 : receivedBytes;
+                    textBytes = receivedBytes > 0 && buffer[receivedBytes - 1] == EndMark ? receivedBytes - 1 : receivedBytes;
 
                     var resultWrittenBuffer = new char[decoder.GetCharCount(buffer, 0, textBytes)];
 
@@ -47,7 +48,7 @@ namespace PlatformBridge.Pipes.Extensions
                     // string.
                     return string.Empty;
                 }
-            } while (receivedBytes > 0 && receivedBytes >= buffer.Length && buffer[receivedBytes - 1] != EndMark);
+            } while (textBytes == buffer.Length);
 
             return resultBuilder.ToString();
         }
@@ -60,7 +61,7 @@ namespace PlatformBridge.Pipes.Extensions
             // Returns null on timeout or error, not an empty string.
             return await TimeoutHelper.AttemptCallWithTimeoutAsync<string>(timeout, async (cancellationToken) =>
             {
-                int receivedBytes;
+                int receivedBytes, textBytes;
                 var buffer = new byte[2048];
                 var resultBuilder = new StringBuilder();
                 var decoder = Encoding.UTF8.GetDecoder();
@@ -68,14 +69,14 @@ namespace PlatformBridge.Pipes.Extensions
                 do
                 {
                     receivedBytes = await stream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
-                    var textBytes = receivedBytes > 0 && buffer[receivedBytes - 1] == EndMark ? receivedBytes - 1 : receivedBytes;
+                    textBytes = receivedBytes > 0 && buffer[receivedBytes - 1] == EndMark ? receivedBytes - 1 : receivedBytes;
 
                     var resultWrittenBuffer = new char[decoder.GetCharCount(buffer, 0, textBytes)];
 
                     decoder.GetChars(buffer, 0, textBytes, resultWrittenBuffer, 0);
 
                     resultBuilder.Append(resultWrittenBuffer);
-                } while (receivedBytes > 0 && receivedBytes >= buffer.Length && buffer[receivedBytes - 1] != EndMark);
+                } while (textBytes == buffer.Length);
 
                 return resultBuilder.ToString();
             });

@@ -67,7 +67,7 @@ namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
             if (string.IsNullOrWhiteSpace(participationEnabled) == false)
             {
                 NLog.Common.InternalLogger.Info("Using ParticipationEnabled from app.config: " + participationEnabled);
-                _participationEnabled = string.Equals(participationEnabled, "true", StringComparison.OrdinalIgnoreCase) || participationEnabled == "1";
+                _participationEnabled = IsSwitchedOn(participationEnabled);
             }
 
             if (!ParticipateInSoftwareImprovement())
@@ -228,6 +228,14 @@ namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
                 e.Continuation(exception);
         }
 
+        /// <summary>
+        /// "true" in any case or "1", as the app setting and the registry value write it.
+        /// </summary>
+        private static bool IsSwitchedOn(string value)
+        {
+            return string.Equals(value, "true", StringComparison.OrdinalIgnoreCase) || value == "1";
+        }
+
         private bool ParticipateInSoftwareImprovement()
         {
             if (_participationEnabled != null) return (bool)_participationEnabled == true;
@@ -235,9 +243,7 @@ namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
             try
             {
                 var participate = Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\Evvovik Dental Systems\\CADCAM\\Common\\Settings", "ParticipateSoftwareImprovement2022", null);
-                return participate != null &&
-                       (string.Equals(participate.ToString(), "true", StringComparison.OrdinalIgnoreCase)
-                           || string.Equals(participate.ToString(), "1", StringComparison.OrdinalIgnoreCase));
+                return participate != null && IsSwitchedOn(participate.ToString());
             }
             catch (Exception ex)
             {
