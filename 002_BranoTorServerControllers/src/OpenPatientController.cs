@@ -46,10 +46,8 @@ namespace BranoTorServer.Controllers
             
             var message = DSCoreInternalMessage<OpenPatientRequest>.Payload(endpoint, requestBody);
             // Waits at most ten seconds for the monitor; 202 is the status passed for its answer.
-            var response = await LetBranoTorHandleRequest<OpenPatientRequest, OpenPatientResponse>(message, 202,
+            return await LetBranoTorHandleRequest<OpenPatientRequest, OpenPatientResponse>(message, 202,
                 TimeSpan.FromSeconds(10));
-            
-            return response;
         }
     }
 }
