@@ -79,8 +79,7 @@ namespace Evvovik.ConnectCenter.AutoUpdate.NotificationController
 		{
 			var payload = new StartedAsNovaPluginContainer<bool>(startedAsNovaPlugin);
 
-			var json = Newtonsoft.Json.JsonConvert.SerializeObject(payload);
-			return json;
+			return Newtonsoft.Json.JsonConvert.SerializeObject(payload);
 		}
 
 		/// <summary>
@@ -89,8 +88,7 @@ namespace Evvovik.ConnectCenter.AutoUpdate.NotificationController
 		/// </summary>
 		internal string CreateJsonPayload(ConnectCenterNotificationContext context)
 		{
-			var json = Newtonsoft.Json.JsonConvert.SerializeObject(context);
-			return json;
+			return Newtonsoft.Json.JsonConvert.SerializeObject(context);
 		}
 	}
 
