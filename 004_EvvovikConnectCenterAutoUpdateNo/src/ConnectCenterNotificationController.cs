@@ -26,9 +26,9 @@ namespace Evvovik.ConnectCenter.AutoUpdate.NotificationController
 
 			InterfacesNova.IConnectCenterNotificationController channel = remoteChannelFactory.CreateChannel();
 			// A null culture is sent as an empty name rather than null.
-			var uiCinfo = "";
+			var uiCultureName = "";
 			if (uiCultureInfo != null)
-				uiCinfo = uiCultureInfo.Name;
+				uiCultureName = uiCultureInfo.Name;
 
 			// The legacy payload carries only the plugin flag; region, database versions and other
 			// settings are absent from it.
@@ -36,7 +36,7 @@ namespace Evvovik.ConnectCenter.AutoUpdate.NotificationController
 
 			try
 			{
-				channel.NovaApplicationStarted(applicationName, applicationVersion, applicationBaseDirectory, uiCinfo, payload);
+				channel.NovaApplicationStarted(applicationName, applicationVersion, applicationBaseDirectory, uiCultureName, payload);
 				// Closing the factory also closes the channel it created.
 				remoteChannelFactory.Close();
 			}
@@ -56,16 +56,16 @@ namespace Evvovik.ConnectCenter.AutoUpdate.NotificationController
 			// The channel is a proxy; a missing or stopped service surfaces as a WCF exception
 			// from the call below, not here.
 			InterfacesNova.IConnectCenterNotificationController channel = remoteChannelFactory.CreateChannel();
-			var uiCinfo = "";
+			var uiCultureName = "";
 			if (context.UiCultureInfo != null)
-				uiCinfo = context.UiCultureInfo.Name;
+				uiCultureName = context.UiCultureInfo.Name;
 
 			var payload = CreateJsonPayload(context);
 
 			// ApplicationVersion must be set, because ToString is called on it here.
 			try
 			{
-				channel.NovaApplicationStarted(context.ApplicationName, context.ApplicationVersion.ToString(), context.ApplicationBaseDirectory, uiCinfo, payload);
+				channel.NovaApplicationStarted(context.ApplicationName, context.ApplicationVersion.ToString(), context.ApplicationBaseDirectory, uiCultureName, payload);
 				remoteChannelFactory.Close();
 			}
 			catch
