@@ -120,9 +120,9 @@ namespace PlatformBridge.Pipes
 
             // The task is not awaited. ConfigureAwait here has no effect on scheduling, and an
             // exception from finishedDelegate itself would go unobserved.
-            AttemptCallWithTimeOutAsync(timeoutMs, asyncCall, finishedDelegate).ConfigureAwait(false);
+            AttemptCallWithTimeoutAsync(timeoutMs, asyncCall, finishedDelegate).ConfigureAwait(false);
         }
-        private static async Task AttemptCallWithTimeOutAsync<T>(int timeout,
+        private static async Task AttemptCallWithTimeoutAsync<T>(int timeout,
                                                                  Func<CancellationToken, Task<T>> asyncCall,
                                                                  Action<T> finishedDelegate)
                                                                  where T : class
