@@ -133,11 +133,9 @@ namespace PlatformBridge.Pipes
             {
                 // The instance limit passed here must match on every instance. The OS rejects
                 // creating more than this number of instances for the name.
-                var serverStream = new NamedPipeServerStream(PipeName,
+                return new NamedPipeServerStream(PipeName,
                     PipeDirection.InOut, MaxNumberOfServerInstances,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-
-                return serverStream;
             }
             catch (Exception)
             {
