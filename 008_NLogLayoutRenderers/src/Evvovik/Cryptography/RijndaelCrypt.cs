@@ -25,9 +25,9 @@ namespace Evvovik.Cryptography
             _rijndael.Dispose();
         }
 
-        public byte[] Encrypt(string strPlainText)
+        public byte[] Encrypt(string plainText)
         {
-            if (strPlainText == null || strPlainText.Length <= 0)
+            if (plainText == null || plainText.Length <= 0)
                 throw new ArgumentNullException("plainText");
 
             if (Key == null || Key.Length == 0)
@@ -44,7 +44,7 @@ namespace Evvovik.Cryptography
                 {
                     using (var streamWriter = new StreamWriter(cryptoStream))
                     {
-                        streamWriter.Write(strPlainText);
+                        streamWriter.Write(plainText);
                     }
                     encryptedBytes = memoryStream.ToArray();
                 }

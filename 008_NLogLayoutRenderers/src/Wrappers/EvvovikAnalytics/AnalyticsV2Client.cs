@@ -18,16 +18,16 @@ namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
             return _client;
         }
 
-        public AnalyticsV2Client(string serverAddress, int serverPort, string ApiKey)
+        public AnalyticsV2Client(string serverAddress, int serverPort, string apiKey)
         {
             _serverAddress = serverAddress;
             _serverPort = serverPort;
-            _apiKey = ApiKey;
+            _apiKey = apiKey;
 
             var logger = new NLogInternalLoggerWrapper();
-            var _httpClientFactory = new Evvovik.Net.Http.ServerCertificatePinningHttpClientFactory(_PUBLIC_KEY);
-            var _mimeTypeLookup = new Evvovik.Web.MimeTypeLookup();
-            var lfsDiscovery = GetLfsDiscovery(logger, _httpClientFactory, _mimeTypeLookup);
+            var httpClientFactory = new Evvovik.Net.Http.ServerCertificatePinningHttpClientFactory(_PUBLIC_KEY);
+            var mimeTypeLookup = new Evvovik.Web.MimeTypeLookup();
+            var lfsDiscovery = GetLfsDiscovery(logger, httpClientFactory, mimeTypeLookup);
 
             _client = lfsDiscovery.GetClients(_apiKey, "https", true).Result.FirstOrDefault();
 

@@ -18,24 +18,24 @@ namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
 
         public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel logLevel)
         {
-            var logLevelx = mapLogLevel(logLevel);
+            var nlogLevel = mapLogLevel(logLevel);
 
-            if (logLevelx == NLog.LogLevel.Debug)
+            if (nlogLevel == NLog.LogLevel.Debug)
                 return InternalLogger.IsDebugEnabled;
 
-            if (logLevelx == NLog.LogLevel.Error)
+            if (nlogLevel == NLog.LogLevel.Error)
                 return InternalLogger.IsErrorEnabled;
 
-            if (logLevelx == NLog.LogLevel.Fatal)
+            if (nlogLevel == NLog.LogLevel.Fatal)
                 return InternalLogger.IsFatalEnabled;
 
-            if (logLevelx == NLog.LogLevel.Info)
+            if (nlogLevel == NLog.LogLevel.Info)
                 return InternalLogger.IsInfoEnabled;
 
-            if (logLevelx == NLog.LogLevel.Trace)
+            if (nlogLevel == NLog.LogLevel.Trace)
                 return InternalLogger.IsTraceEnabled;
 
-            if (logLevelx == NLog.LogLevel.Warn)
+            if (nlogLevel == NLog.LogLevel.Warn)
                 return InternalLogger.IsWarnEnabled;
             return true;
         }
