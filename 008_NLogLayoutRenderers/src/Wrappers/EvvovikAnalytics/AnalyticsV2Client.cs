@@ -58,8 +58,7 @@ namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
             var serviceConsumer = new Evvovik.Registration.ServiceConsumer(logger, discoveryClient, serviceConnectivity, registrationClientFactory);
             var serviceClientFactory = new Evvovik.Registration.ServiceClientFactory(logger, serviceConnectivity, httpClientFactory);
 
-            var lfsDiscovery = new Evvovik.LoggingForwarderService.LoggingForwarderServiceDiscovery(logger, serviceClientFactory, httpClientFactory, serviceConsumer, mimeTypeLookup);
-            return lfsDiscovery;
+            return new Evvovik.LoggingForwarderService.LoggingForwarderServiceDiscovery(logger, serviceClientFactory, httpClientFactory, serviceConsumer, mimeTypeLookup);
         }
 
         public void LogAsJson(IEnumerable<object> data)

@@ -238,7 +238,7 @@ namespace NLog.LayoutRenderers.Wrappers.EvvovikAnalytics
 
         private bool ParticipateInSoftwareImprovement()
         {
-            if (_participationEnabled != null) return (bool)_participationEnabled == true;
+            if (_participationEnabled != null) return _participationEnabled == true;
 
             try
             {
