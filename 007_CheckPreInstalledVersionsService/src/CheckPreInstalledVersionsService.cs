@@ -52,7 +52,7 @@ namespace CheckPreInstalledVersionsService
         /// Service identifier passed to every CommonResources lookup; PrepareConfigFile uses the
         /// same value through its own local.
         /// </summary>
-        private static readonly int _serviceType = 1;
+        private static readonly int _serviceType = (int)SiEServiceType.CheckPreInstalledVersions;
         /// <summary>
         /// Timer intervals are in milliseconds, so 60 configured seconds become 60000.
         /// </summary>
@@ -576,7 +576,7 @@ namespace CheckPreInstalledVersionsService
         /// </summary>
         public static JsonHelper.SiCConfigurationObject PrepareConfigFile(bool ForceDefaults)
         {
-            int tmpCheckPreInstallVersionServiceID = 1;
+            int tmpCheckPreInstallVersionServiceID = (int)SiEServiceType.CheckPreInstalledVersions;
 
             var filename = CommonResources.GetConfigurationFilePath(tmpCheckPreInstallVersionServiceID);
             var path = CommonResources.GetConfigurationFolderPath(tmpCheckPreInstallVersionServiceID);
