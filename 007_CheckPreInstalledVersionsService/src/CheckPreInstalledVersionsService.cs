@@ -251,8 +251,7 @@ namespace CheckPreInstalledVersionsService
 
                 if (latest != null)
                 {
-                    var withThreeDigitVersion = latest.CopyWithThreeDigitVersion();
-                    return withThreeDigitVersion ?? latest;
+                    return latest.CopyWithThreeDigitVersion() ?? latest;
                 }
 
                 return null;
@@ -310,10 +309,9 @@ namespace CheckPreInstalledVersionsService
                 Logging.LogError(e.Message);
             }
 
-            var emApplications = applications.Map(application => application.ToEmSoftware()).ToList();
             var softwareSet = new SoftwareSet
             {
-                Applications = emApplications
+                Applications = applications.Map(application => application.ToEmSoftware()).ToList()
             };
 
             // Reports the version of the entry assembly as the monitor's own entry in the
@@ -476,14 +474,11 @@ namespace CheckPreInstalledVersionsService
             notification.MessageID = $"CheckPreInstalledVersions#{product}";
             foreach (var availableLocale in _availableLocales)
             {
-                var tmpNotificationText = string.Format(VelbeTraWrapper.GetStringResource("String_IDS_Versions_WindowsNotificationText", availableLocale), product, conflictingVersionsString);
-                var tmpNotificationHeader = VelbeTraWrapper.GetStringResource("String_IDS_WindowsNotification_Header", availableLocale);
-
                 var translation = new SiCServiceNotification()
                 {
                     Locale = availableLocale,
-                    NotificationHeader = tmpNotificationHeader,
-                    NotificationText = tmpNotificationText
+                    NotificationHeader = VelbeTraWrapper.GetStringResource("String_IDS_WindowsNotification_Header", availableLocale),
+                    NotificationText = string.Format(VelbeTraWrapper.GetStringResource("String_IDS_Versions_WindowsNotificationText", availableLocale), product, conflictingVersionsString)
                 };
                 notification.Translations.Add(translation);
             }
