@@ -87,12 +87,12 @@ namespace SharedUtility.RegistryUtility.DataTypes
 			{
 				// Only the second token can become the special identifier, and only when it is
 				// neither a number nor beta, rc or pre.
-				string s = versionParts[1];
-				bool secondPartOfVersionIsNumber = Int32.TryParse(s, out var _);
-				bool secondPartOfVersionIsReleaseStatus = SoftwareReleaseStatusExtensions.IsReleaseStatusIdentifier(s);
+				string secondPartOfVersion = versionParts[1];
+				bool secondPartOfVersionIsNumber = Int32.TryParse(secondPartOfVersion, out var _);
+				bool secondPartOfVersionIsReleaseStatus = SoftwareReleaseStatusExtensions.IsReleaseStatusIdentifier(secondPartOfVersion);
 				if(!secondPartOfVersionIsNumber && !secondPartOfVersionIsReleaseStatus)
 				{
-					specialIdentifier = s;
+					specialIdentifier = secondPartOfVersion;
 				}
 			}
 
@@ -346,12 +346,12 @@ namespace SharedUtility.RegistryUtility.DataTypes
 				}
 			}
 
-			bool succ1 = Int32.TryParse(majorStr, out var s1);
-			bool succ2 = Int32.TryParse(minorStr, out var s2);
-			bool succ3 = Int32.TryParse(patchStr, out var s3);
-			if(succ1 && succ2 && succ3)
+			bool majorParsed = Int32.TryParse(majorStr, out var major);
+			bool minorParsed = Int32.TryParse(minorStr, out var minor);
+			bool patchParsed = Int32.TryParse(patchStr, out var patch);
+			if(majorParsed && minorParsed && patchParsed)
 			{
-				return (s1, s2, s3);
+				return (major, minor, patch);
 			}
 			Logging.LogError("Could not parse version parts.");
 
