@@ -346,9 +346,8 @@ namespace SharedUtility
                     };
 
 
-                    // Dump type 0 is MiniDumpOptions.Normal.
                     success = Functions.MiniDumpWriteDump(Functions.GetCurrentProcess(),
-                        Functions.GetCurrentProcessId(), fs.SafeFileHandle.DangerousGetHandle(), 0, ref exp,
+                        Functions.GetCurrentProcessId(), fs.SafeFileHandle.DangerousGetHandle(), (uint)Types.MiniDumpOptions.Normal, ref exp,
                         IntPtr.Zero, IntPtr.Zero);
                 }
             }
