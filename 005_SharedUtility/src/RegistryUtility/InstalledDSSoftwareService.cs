@@ -182,9 +182,7 @@ namespace SharedUtility.RegistryUtility
                 return (String.Empty, String.Empty);
             }
 
-            string name = parts[0];
-            string version = parts[1];
-            return (name.Trim(), version.Trim());
+            return (parts[0].Trim(), parts[1].Trim());
         }
 
         /// <summary>

@@ -313,10 +313,7 @@ namespace SharedUtility.RegistryUtility.DataTypes
 				return false;
 			}
 
-			bool majorEqual = major == otherMajor;
-			bool minorEqual = minor == otherMinor;
-
-			return majorEqual && minorEqual;
+			return major == otherMajor && minor == otherMinor;
 		}
 
 		/// <summary>

@@ -91,8 +91,7 @@ namespace SharedUtility.RegistryUtility.DataTypes
 			Applications.Add(software);
 
 			// Because IsNewerThan returns true on ties, an equal later entry becomes the newest.
-			bool isNewer = software.IsNewerThan(NewestSoftware);
-			if(isNewer)
+			if(software.IsNewerThan(NewestSoftware))
 			{
 				NewestSoftwareIndex = Applications.Count - 1;
 			}
