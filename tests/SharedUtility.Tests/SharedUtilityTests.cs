@@ -56,12 +56,12 @@ namespace SharedUtility.Tests
 
                 var message = new SiCServiceMessage
                 {
-                    ServiceType = 1,
-                    ServiceName = CommonResources.GetCompleteServiceName(1),
+                    ServiceType = (int)SiEServiceType.CheckPreInstalledVersions,
+                    ServiceName = CommonResources.GetCompleteServiceName((int)SiEServiceType.CheckPreInstalledVersions),
                     ServiceVersion = ChangesetInfoPSCM.GetAssemblyVersion(),
                     TimeStamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
-                    ServiceIcon = CommonResources.GetServiceIcon(1),
-                    Sequence = CommonResources.GetServiceSequence(1),
+                    ServiceIcon = CommonResources.GetServiceIcon((int)SiEServiceType.CheckPreInstalledVersions),
+                    Sequence = CommonResources.GetServiceSequence((int)SiEServiceType.CheckPreInstalledVersions),
                     Status = ServiceStatus.Warning
                 };
                 message.Translations.Add(new SiCServiceTranslation { Locale = "en-US", MonitoredFeature = "Installed versions", StatusString = "Warning", Limit = string.Empty });
