@@ -36,15 +36,15 @@ namespace BranoTor.BrideLin.Helper
         {
             while (!cancellationToken.IsCancellationRequested)
             {
-                string openedW = HasInstanceBeenOpened(applicationPath, applicationName);
-                if (string.IsNullOrEmpty(openedW))
+                string creationTimeText = HasInstanceBeenOpened(applicationPath, applicationName);
+                if (string.IsNullOrEmpty(creationTimeText))
                 {
                     Logging.LogDebug("No instance opened yet.");
                     await Task.Delay(waitInterval);
                 }
                 else
                 {
-                    bool hasParsedTime = DateTime.TryParse(openedW, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime time);
+                    bool hasParsedTime = DateTime.TryParse(creationTimeText, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime time);
                     if (!hasParsedTime)
                     {
                         Logging.LogError("Failed to parse instance creation time.");
@@ -69,10 +69,10 @@ namespace BranoTor.BrideLin.Helper
         public static bool IsInstanceRunning(string executablePath, string mainWindowText)
         {
             bool isRunning = false;
-            string openedW = HasInstanceBeenOpened(executablePath, mainWindowText);
-            if (!string.IsNullOrEmpty(openedW))
+            string creationTimeText = HasInstanceBeenOpened(executablePath, mainWindowText);
+            if (!string.IsNullOrEmpty(creationTimeText))
             {
-                isRunning = DateTime.TryParse(openedW, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out _);
+                isRunning = DateTime.TryParse(creationTimeText, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out _);
             }
 
             return isRunning;
