@@ -182,24 +182,24 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
         protected internal static string RequestToCliArguments(OpenPatientRequest request)
         {
             // Blank values become null so the caller drops the whole flag.
-            string? EscapeStringIfNecessary(string? y)
+            string? EscapeStringIfNecessary(string? value)
             {
-                if (string.IsNullOrWhiteSpace(y))
+                if (string.IsNullOrWhiteSpace(value))
                 {
                     return null;
                 }
 
                 // Only values with white space or quotes get quoted; other characters pass through
                 // unchanged.
-                bool requiresEscaping = y.Any(char.IsWhiteSpace) || y.Contains('"');
+                bool requiresEscaping = value.Any(char.IsWhiteSpace) || value.Contains('"');
                 if (!requiresEscaping)
                 {
-                    return y;
+                    return value;
                 }
 
                 // Backslashes before a quote are doubled and the quote escaped, e.g. a\"b becomes
                 // a\\\"b, so the receiver reads the literal characters.
-                string escaped = Regex.Replace(y, @"(\\*)""", @"$1$1\""");
+                string escaped = Regex.Replace(value, @"(\\*)""", @"$1$1\""");
                 // Trailing backslashes are doubled so they do not escape the closing quote, e.g.
                 // C:\dir\ becomes "C:\dir\\" once wrapped.
                 escaped = Regex.Replace(escaped, @"(\\+)$", @"$1$1");
