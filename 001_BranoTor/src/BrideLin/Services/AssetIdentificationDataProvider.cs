@@ -484,11 +484,11 @@ namespace BranoTor.BrideLin.Services
                     {
                         // The legacy value is expected to hold two comma-separated parts, MAC
                         // first and serial number second; any other count adds nothing.
-                        string[] tmp = omnicamId.Split(',');
-                        if (tmp.Length == 2)
+                        string[] parts = omnicamId.Split(',');
+                        if (parts.Length == 2)
                         {
-                            retVal["cam_el_mac"] = tmp[0];
-                            retVal["cam_el_sn"] = tmp[1];
+                            retVal["cam_el_mac"] = parts[0];
+                            retVal["cam_el_sn"] = parts[1];
                         }
                     }
                 }
