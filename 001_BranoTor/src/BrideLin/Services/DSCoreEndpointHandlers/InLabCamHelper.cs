@@ -92,11 +92,11 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
         }
 
 
-        private static async Task<InstanceOpenedInfo> WaitForInLabCamToProcessRegistryValueAsync(string registryKey, string registryValue, TimeSpan waitInterval, CancellationToken cancellationToken)
+        private static async Task<InstanceOpenedInfo> WaitForInLabCamToProcessRegistryValueAsync(string registryKey, string valueName, TimeSpan waitInterval, CancellationToken cancellationToken)
         {
             while (!cancellationToken.IsCancellationRequested)
             {
-                object value = RegistryWrapper.GetValue(registryKey, registryValue, "default value");
+                object value = RegistryWrapper.GetValue(registryKey, valueName, "default value");
 
                 // A non-string value ends polling at once as failure rather than retrying.
                 if(value is not string)
