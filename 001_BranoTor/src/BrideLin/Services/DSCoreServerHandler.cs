@@ -34,8 +34,8 @@ namespace BranoTor.BrideLin.Services
 
             OpenHandler.DeleteOldDownloadedFiles();
             NamedPipeServer.RequestReceived += OnRequestReceived;
-            int response = NamedPipeServer.Start();
-            if (response < 1)
+            int waitingInstances = NamedPipeServer.Start();
+            if (waitingInstances < 1)
             {
                 NamedPipeServer.RequestReceived -= OnRequestReceived;
                 return false;
