@@ -370,9 +370,9 @@ namespace BranoTor.BrideLin.Services
         {
             try
             {
-                string executiveLocation = Assembly.GetExecutingAssembly().Location;
+                string assemblyLocation = Assembly.GetExecutingAssembly().Location;
 
-                string folderLocation = System.IO.Path.GetDirectoryName(executiveLocation);
+                string folderLocation = System.IO.Path.GetDirectoryName(assemblyLocation);
 
                 return System.IO.Path.Combine(folderLocation, fileName);
             }
