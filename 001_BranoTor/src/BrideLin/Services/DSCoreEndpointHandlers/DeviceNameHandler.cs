@@ -2,6 +2,7 @@ using BranoTor.Managers;
 using BranoTor.MonitoredServices;
 using PlatformBridge.DSCore;
 using PlatformBridge.DSCore.Models;
+using SharedBase;
 using System;
 using System.Threading.Tasks;
 using System.Windows;
@@ -54,7 +55,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
             // thread itself runs inline.
             var serviceAsObject = Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Func<SiCMonitoredService?>(() =>
             {
-                return SiCServicesMonitorManager.Instance.GetServiceByType(8);
+                return SiCServicesMonitorManager.Instance.GetServiceByType((long)SiEServiceType.BrideLin);
             }));
 
             // The pattern test covers both a missing service and a service of another type.

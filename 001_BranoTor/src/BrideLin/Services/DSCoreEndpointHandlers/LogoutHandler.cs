@@ -2,6 +2,7 @@ using BranoTor.Managers;
 using BranoTor.MonitoredServices;
 using PlatformBridge.DSCore;
 using PlatformBridge.DSCore.Models;
+using SharedBase;
 using System;
 using System.Threading.Tasks;
 using System.Windows;
@@ -30,7 +31,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
                
                // Service lookup happens inside the dispatcher call because the monitor manager is
                // read on the UI thread.
-               SiCBrideLinMonitoredService? brideLinService = SiCServicesMonitorManager.Instance.GetServiceByType(8) as SiCBrideLinMonitoredService;
+               SiCBrideLinMonitoredService? brideLinService = SiCServicesMonitorManager.Instance.GetServiceByType((long)SiEServiceType.BrideLin) as SiCBrideLinMonitoredService;
                if (brideLinService == null)
                 {
                     LogError($"SiCBrideLinMonitoredService missing.");
