@@ -88,8 +88,7 @@ namespace BranoTor.BrideLin.Services
         {
             ServerResponse<ConfigurationPayload> response = await MakeRequest<ConfigurationPayload>("api/config", HttpMethod.Get);
             
-            var response_json = JsonConvert.SerializeObject(response);
-            Logging.LogInfo(response_json);
+            Logging.LogInfo(JsonConvert.SerializeObject(response));
             
             return response;
         }
@@ -120,8 +119,7 @@ namespace BranoTor.BrideLin.Services
                 // The parsed error body is logged only for a 500 response that carried one.
                 if (response.StatusCode == StatusCode.InternalServerError && response.Payload != null)
                 {
-                    var json = JsonConvert.SerializeObject(response.Payload);
-                    Logging.LogInfo(json);
+                    Logging.LogInfo(JsonConvert.SerializeObject(response.Payload));
                 }
 
                 // ResponseContent is set only when MakeRequest could not produce a payload, so
@@ -172,14 +170,12 @@ namespace BranoTor.BrideLin.Services
             }
                                     
             Logging.LogInfo("Request body for register device call: " + payloadJson);
-            ServerResponse<EmptyPayload> response = await MakeRequest<EmptyPayload>("api/registerDevice", HttpMethod.Post, null, payloadJson);
-            return response;
+            return await MakeRequest<EmptyPayload>("api/registerDevice", HttpMethod.Post, null, payloadJson);
         }
                 
         public async Task<ServerResponse<EmptyPayload>> Logout()
         {
-            ServerResponse<EmptyPayload> response = await MakeRequest<EmptyPayload>("api/logout", HttpMethod.Delete);
-            return response;            
+            return await MakeRequest<EmptyPayload>("api/logout", HttpMethod.Delete);
         }
 
         public async Task<ServerResponse<EmptyPayload>> UpdateDeviceName(string newDeviceName)
@@ -197,8 +193,7 @@ namespace BranoTor.BrideLin.Services
             }
             
             Logging.LogInfo("Request body for update device name call: " + payloadJson);
-            ServerResponse<EmptyPayload> response = await MakeRequest<EmptyPayload>("api/deviceName", HttpMethod.Post, null, payloadJson);
-            return response;
+            return await MakeRequest<EmptyPayload>("api/deviceName", HttpMethod.Post, null, payloadJson);
         }
 
         public async Task<ServerResponse<EmptyPayload>> UpdateAssetData(IDictionary<string, string> assetData)
@@ -216,8 +211,7 @@ namespace BranoTor.BrideLin.Services
             }
 
             Logging.LogInfo("Request body for serial number call: " + payloadJson);
-            ServerResponse<EmptyPayload> response = await MakeRequest<EmptyPayload>("api/serialNumber", HttpMethod.Post, null, payloadJson);
-            return response;
+            return await MakeRequest<EmptyPayload>("api/serialNumber", HttpMethod.Post, null, payloadJson);
         }
 
         public async Task<ServerResponse<EmptyPayload>> SendSoftwareList(IList<Software> installedSoftware)
@@ -242,8 +236,7 @@ namespace BranoTor.BrideLin.Services
             }
 
             Logging.LogInfo("Request body for software call: " + payloadJson);
-            ServerResponse<EmptyPayload> response = await MakeRequest<EmptyPayload>("api/software", HttpMethod.Post, null, payloadJson);
-            return response;
+            return await MakeRequest<EmptyPayload>("api/software", HttpMethod.Post, null, payloadJson);
         }
 
         public async Task<ServerResponse<EmptyPayload>> SignalOpenProcessEnded(bool success, string softwareGuid, string fileName)
@@ -264,8 +257,7 @@ namespace BranoTor.BrideLin.Services
             }
 
             Logging.LogInfo("Request body for openProcess call: " + payloadJson);
-            ServerResponse<EmptyPayload> response = await MakeRequest<EmptyPayload>("api/openProcess", HttpMethod.Post, null, payloadJson);
-            return response;
+            return await MakeRequest<EmptyPayload>("api/openProcess", HttpMethod.Post, null, payloadJson);
         }
         
 
