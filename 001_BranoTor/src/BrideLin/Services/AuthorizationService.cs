@@ -24,8 +24,7 @@ namespace BranoTor.BrideLin.Services
             if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password)) { return null; }
             string headerContent = CreateBasicAuthHeaderContent(username, password);
             if (headerContent == null) { return null; }
-            AuthenticationHeaderValue header = new AuthenticationHeaderValue("Basic", headerContent);
-            return header;
+            return new AuthenticationHeaderValue("Basic", headerContent);
         }
 
         public static string CreateBasicAuthHeaderContent(string username, string password)
@@ -44,8 +43,7 @@ namespace BranoTor.BrideLin.Services
                 return null;
             }
             // Example: "a:b" becomes UTF-8 bytes 61 3A 62, which encode to "YTpi".
-            string userPassBase64 = Convert.ToBase64String(userPassBytes);
-            return userPassBase64;
+            return Convert.ToBase64String(userPassBytes);
         }
     }
 }
