@@ -57,8 +57,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
                 // Polls every two seconds for up to one minute.
                 InstanceOpenedInfo instanceOpenedInfo = await TimeoutHelper.AttemptCallWithTimeoutAsync(new(0, 1, 0), async (cancellationToken) =>
                 {
-                    InstanceOpenedInfo openedInstance = await WaitForInLabCamToProcessRegistryValueAsync(fullKey, "blc_paths", timeToWaitBetweenRetries, cancellationToken);
-                    return openedInstance;
+                    return await WaitForInLabCamToProcessRegistryValueAsync(fullKey, "blc_paths", timeToWaitBetweenRetries, cancellationToken);
                 });
 
                 // Both the timeout and a wrong value type end up here as not opened.

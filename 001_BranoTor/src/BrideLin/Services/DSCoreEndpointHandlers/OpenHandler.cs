@@ -303,8 +303,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
             var waitInterval = new TimeSpan(0, 0, 0, 2, 500);
             InstanceOpenedInfo instanceOpened = await PlatformBridge.Pipes.TimeoutHelper.AttemptCallWithTimeoutAsync(timeout, async (cancellationToken) =>
             {
-                InstanceOpenedInfo opened = await ApplicationHelper.WaitForInstanceToOpenAsync(info.ApplicationPath, applicationName, startTime, waitInterval, cancellationToken);
-                return opened;
+                return await ApplicationHelper.WaitForInstanceToOpenAsync(info.ApplicationPath, applicationName, startTime, waitInterval, cancellationToken);
             });
 
             if (instanceOpened?.Opened == true)

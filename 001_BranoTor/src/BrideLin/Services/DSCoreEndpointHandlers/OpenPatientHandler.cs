@@ -152,8 +152,7 @@ namespace BranoTor.BrideLin.Services.DSCoreEndpointHandlers
             // an instance opens or two minutes pass, polling every 2.5 seconds.
             TimeoutHelper.AttemptCallWithTimeout(TimeSpan.FromMinutes(2), async (cancellationToken) =>
             {
-                InstanceOpenedInfo openedInstance = await ApplicationHelper.WaitForInstanceToOpenAsync(software.ExecutablePath, software.Name, startTime, TimeSpan.FromSeconds(2.5), cancellationToken);
-                return openedInstance;
+                return await ApplicationHelper.WaitForInstanceToOpenAsync(software.ExecutablePath, software.Name, startTime, TimeSpan.FromSeconds(2.5), cancellationToken);
             }, (instanceOpenedInfo) =>
             {
                 // A null result means the two-minute timeout ran out before the wait finished.
