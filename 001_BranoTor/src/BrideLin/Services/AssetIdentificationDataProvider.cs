@@ -258,8 +258,7 @@ namespace BranoTor.BrideLin.Services
                 version = "1.0.5.0";
             }
             retVal.Add("source_version", version);
-            string name = "DS Monitor";
-            retVal.Add("source_name", name);
+            retVal.Add("source_name", "DS Monitor");
             return retVal;
         }
 
@@ -281,16 +280,11 @@ namespace BranoTor.BrideLin.Services
                 }
                 map[key] = value;
             }
-            string id = WMICInfoProvider.GetIdentifyingNumber();
-            AddIfNotNullOrEmpty(retVal, "mb_id", id);
-            string name = WMICInfoProvider.GetName();
-            AddIfNotNullOrEmpty(retVal, "mb_name", name);
-            string vendor = WMICInfoProvider.GetVendor();
-            AddIfNotNullOrEmpty(retVal, "mb_vendor", vendor);
-            string version = WMICInfoProvider.GetVersion();
-            AddIfNotNullOrEmpty(retVal, "mb_version", version);
-            string uuid = WMICInfoProvider.GetUUID();
-            AddIfNotNullOrEmpty(retVal, "mb_uuid", uuid);
+            AddIfNotNullOrEmpty(retVal, "mb_id", WMICInfoProvider.GetIdentifyingNumber());
+            AddIfNotNullOrEmpty(retVal, "mb_name", WMICInfoProvider.GetName());
+            AddIfNotNullOrEmpty(retVal, "mb_vendor", WMICInfoProvider.GetVendor());
+            AddIfNotNullOrEmpty(retVal, "mb_version", WMICInfoProvider.GetVersion());
+            AddIfNotNullOrEmpty(retVal, "mb_uuid", WMICInfoProvider.GetUUID());
             return retVal;
         }
 
