@@ -205,12 +205,12 @@ namespace BranoTor
                 DSGpuPreferenceManager.UpdatePreferences();
 
                 // The change callback may arrive off the UI thread, so the service lookup and the
-                // send are marshalled to the dispatcher; State 0 is the only state in which the
+                // send are marshalled to the dispatcher; LoggedIn is the only state in which the
                 // list is sent.
                 await Current.Dispatcher.BeginInvoke(new Action(async () =>
                 {
                     if (SiCServicesMonitorManager.Instance.GetServiceByType((long)SiEServiceType.BrideLin)
-                        is SiCBrideLinMonitoredService brideLinMonitoredService && brideLinMonitoredService.State == 0)
+                        is SiCBrideLinMonitoredService brideLinMonitoredService && brideLinMonitoredService.State == SiCBrideLinMonitoredService.Connectivity.LoggedIn)
                     {
                         await brideLinMonitoredService.UpdateAndSendSoftwareListToDSCore();
                     }

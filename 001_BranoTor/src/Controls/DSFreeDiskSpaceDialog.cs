@@ -16,6 +16,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SiControls.Commands;
 using SharedUtility;
+using SharedBase;
 
 namespace BranoTor.Controls
 {
@@ -381,10 +382,10 @@ namespace BranoTor.Controls
 
 		public DSFreeDiskSpaceDialog()
 		{
-			// The service is looked up by the numeric type 4. If it is not a
+			// The service is looked up by its type. If it is not a
 			// SiCLowStorageCapacityMonitoredService the dialog gets no drives and no temp
 			// directory.
-			AssociatedService = SiCServicesMonitorManager.Instance.GetServiceByType(4) as SiCLowStorageCapacityMonitoredService;
+			AssociatedService = SiCServicesMonitorManager.Instance.GetServiceByType((int)SiEServiceType.LowStorageCapacity) as SiCLowStorageCapacityMonitoredService;
 
 			ChangeAllFilesCommand = new SiCRelayCommand(new Action<object>(ExecuteChangeAllFilesCommand));
 			ConfirmButtonClickedCommand = new SiCRelayCommand(new Action<object>(ExecuteConfirmButtonClickedCommand));

@@ -1,3 +1,5 @@
+using SharedBase;
+
 namespace BranoTor.MonitoredServices
 {
     public class SiCCheckPreInstalledVersionsMonitoredService : SiCMonitoredService
@@ -7,7 +9,7 @@ namespace BranoTor.MonitoredServices
         /// icon.
         /// </summary>
         public SiCCheckPreInstalledVersionsMonitoredService()
-            : base(1)
+            : base((int)SiEServiceType.CheckPreInstalledVersions)
         {
         }
     }

@@ -1,3 +1,5 @@
+using SharedBase;
+
 namespace BranoTor.MonitoredServices
 {
     public class SiCCheckRunningInstancesMonitoredService : SiCMonitoredService
@@ -7,7 +9,7 @@ namespace BranoTor.MonitoredServices
         /// icon.
         /// </summary>
         public SiCCheckRunningInstancesMonitoredService()
-            : base(2)
+            : base((int)SiEServiceType.CheckRunningInstances)
         {
             
         }

@@ -1,3 +1,5 @@
+using SharedBase;
+
 namespace BranoTor.MonitoredServices
 {
     public class SiCGPUCheckMonitoredService : SiCMonitoredService
@@ -7,7 +9,7 @@ namespace BranoTor.MonitoredServices
         /// icon.
         /// </summary>
         public SiCGPUCheckMonitoredService()
-            : base(3)
+            : base((int)SiEServiceType.GPUCheck)
         {
             
         }

@@ -7,6 +7,7 @@ using VelbeTra;
 using SiControls.CustomControls;
 using BranoTor.Controls;
 using SharedUtility;
+using SharedBase;
 
 namespace BranoTor.MonitoredServices
 {
@@ -23,7 +24,7 @@ namespace BranoTor.MonitoredServices
         public SiCModalWindow DialogWindow { get; private set; }
 
         public SiCLowStorageCapacityMonitoredService()
-            : base(4)
+            : base((int)SiEServiceType.LowStorageCapacity)
         {
             this.DriveNames = new List<string>();
             this.HasCommand = true;

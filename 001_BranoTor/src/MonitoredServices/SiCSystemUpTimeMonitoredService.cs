@@ -1,12 +1,13 @@
 using SharedUtility;
 using VelbeTra;
+using SharedBase;
 
 namespace BranoTor.MonitoredServices
 {
     public class SiCSystemUpTimeMonitoredService : SiCMonitoredService
     {
         public SiCSystemUpTimeMonitoredService()
-            : base(5)
+            : base((int)SiEServiceType.SystemUpTime)
         {
             // Enables CommandAction, whose CanExecute returns HasCommand.
             HasCommand = true;
