@@ -71,8 +71,8 @@ namespace BranoTor
             }
 
 
-            var Version = ChangesetInfoPSCM.GetAssemblyVersion();
-            Logging.LogInfo($"Application started, Version: {Version}");
+            var version = ChangesetInfoPSCM.GetAssemblyVersion();
+            Logging.LogInfo($"Application started, Version: {version}");
 
             var envVars = EmbeddedResources.GetFromJson<EnvironmentVariables>("BranoTor.Resources.Text.EnvironmentVariables.json");
             if (!string.IsNullOrEmpty(envVars?.EnvironmentString))
@@ -165,7 +165,7 @@ namespace BranoTor
             // LastChecked plus FrequencyInDays, or was written by a different version; for example
             // LastChecked on day 10 with frequency 1 makes the check due from day 11 at the same
             // time of day.
-            if (needToWriteConfig || config == null || DateTime.Now >= config.LastChecked.AddDays(config.FrequencyInDays) || !config.Version.Equals(Version))
+            if (needToWriteConfig || config == null || DateTime.Now >= config.LastChecked.AddDays(config.FrequencyInDays) || !config.Version.Equals(version))
             {
                 checkForUpdates = true;
             }
@@ -283,7 +283,7 @@ namespace BranoTor
 
             // The system setting can change while running, so the alignment is forced again on
             // every system parameter change.
-            SystemParameters.StaticPropertyChanged += (obj, eve) => { SetMenuDropAlignment(); };
+            SystemParameters.StaticPropertyChanged += (_, __) => { SetMenuDropAlignment(); };
 
             GlobalExceptionHandler.Start();
         }
@@ -464,8 +464,8 @@ namespace BranoTor
             if (result == true)
             {
 
-                string zipPath = saveFileDialog.FileName;
-                string extension = Path.GetExtension(zipPath);
+                string filePath = saveFileDialog.FileName;
+                string extension = Path.GetExtension(filePath);
 
                 // The comparison ignores case, so a name typed as ".PDF" is saved as well.
                 if (string.Equals(extension, ".pdf", StringComparison.OrdinalIgnoreCase))

@@ -120,7 +120,7 @@ namespace BranoTor
         {
             using (RegistryKey personalizeKey = Registry.CurrentUser.OpenSubKey(_themesRegistryPath))
             {
-                bool shouldUseDarkTheme = false;
+                bool usesLightTheme = false;
                 if (personalizeKey != null)
                 {
                     object systemUsesThemeValue = personalizeKey.GetValue("SystemUsesLightTheme");
@@ -128,10 +128,10 @@ namespace BranoTor
                     // chosen; a missing key or value falls back to the dark icon.
                     if (systemUsesThemeValue != null && (int)systemUsesThemeValue == 1)
                     {
-                        shouldUseDarkTheme = true;
+                        usesLightTheme = true;
                     }
                 }
-                if (shouldUseDarkTheme)
+                if (usesLightTheme)
                 {
                     setIcons("DSMON_Bright");
                 }
@@ -142,11 +142,11 @@ namespace BranoTor
             }
         }
 
-        private void setIcons(string IconName)
+        private void setIcons(string iconName)
         {
             // Icons are resolved as pack resources under Resources, so the name passed in must
             // match an embedded .ico file.
-            Uri iconUri = new Uri("pack://application:,,,/Resources/" + IconName + ".ico");
+            Uri iconUri = new Uri("pack://application:,,,/Resources/" + iconName + ".ico");
             Icon = BitmapFrame.Create(iconUri);
             // The window icon and the tray icon are created separately because the tray control
             // needs a System.Drawing.Icon rather than a WPF image.

@@ -1093,8 +1093,8 @@ namespace BranoTor.Controls
 			{
 				try
 				{
-					var exitingFiles = Directory.GetFiles(TempDirectory);
-					foreach (var tempFilePath in exitingFiles)
+					var existingFiles = Directory.GetFiles(TempDirectory);
+					foreach (var tempFilePath in existingFiles)
 					{
 						File.Delete(tempFilePath);
 					}

@@ -389,8 +389,8 @@ namespace BranoTor.Managers
 
       // If the text deserializes to null, e.g. the literal "null", info is null and reading
       // Message throws inside the event handler.
-      string toLog2 = isError ? info.Message : ">>>>" + info.Message;
-      Logging.Log(level, toLog2, executableName, info.File, info.Line, info.Method);
+      string messageToLog = isError ? info.Message : ">>>>" + info.Message;
+      Logging.Log(level, messageToLog, executableName, info.File, info.Line, info.Method);
     }
   }
 }

@@ -238,10 +238,10 @@ namespace BranoTor.Managers
                         }
 
                         // Try to find the English translation and write it to the logfile
-                        SiCServiceNotification germanNotification = multiLingualNotification.Translations.Where(t => t.Locale.Equals("en-US")).FirstOrDefault();
-                        if (germanNotification != null)
+                        SiCServiceNotification englishNotification = multiLingualNotification.Translations.Where(t => t.Locale.Equals("en-US")).FirstOrDefault();
+                        if (englishNotification != null)
                         {
-                            Logging.LogInfo($"Received Notification: {germanNotification.NotificationText}");
+                            Logging.LogInfo($"Received Notification: {englishNotification.NotificationText}");
                         }
                     }
                 }

@@ -683,7 +683,7 @@ namespace BranoTor.MonitoredServices
         /// next-notification time has passed. A time that cannot be parsed, such as one never set,
         /// suppresses the toast.
         /// </summary>
-        private void SendNotification( string notificationText )
+        private void SendNotification( string notificationTextKey )
         {
             try
             {
@@ -712,7 +712,7 @@ namespace BranoTor.MonitoredServices
                     NotificationHeader = VelbeTraWrapper.GetStringResource(
                             "String_IDS_BrideLinNotificationHeader" ),
                     NotificationText = VelbeTraWrapper.GetStringResource(
-                            notificationText ),
+                            notificationTextKey ),
                     SendingService = (long) ServiceType
                 };
 

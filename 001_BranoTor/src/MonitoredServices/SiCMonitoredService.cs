@@ -242,13 +242,13 @@ namespace BranoTor.MonitoredServices
         /// </summary>
         public virtual void UpdateLastUpdateText()
         {
-            DateTime mmAndTimestamp = UpdateTimestamp;
+            DateTime updateTimestamp = UpdateTimestamp;
 
-            if (mmAndTimestamp.Year > 2000)
+            if (updateTimestamp.Year > 2000)
             {
                 // Converts to local time before comparing with DateTime.Now; a timestamp of
                 // Unspecified kind is treated as UTC by this conversion.
-                var timeStamp = mmAndTimestamp.ToLocalTime();
+                var timeStamp = updateTimestamp.ToLocalTime();
 
                 var timeSpanBetween = DateTime.Now - timeStamp;
 
@@ -587,7 +587,7 @@ namespace BranoTor.MonitoredServices
         /// Deletes files in the service's log folder whose creation time is older than the given
         /// age; a file that cannot be deleted is logged and skipped.
         /// </summary>
-        public void PurgeLogFiles(TimeSpan MaxAgeInDays)
+        public void PurgeLogFiles(TimeSpan maxAge)
         {
             DateTime dtCurrent = DateTime.Now;
             string pathToLogs = CommonResources.GetConfigurationLogsPath(this.ServiceType);
@@ -601,7 +601,7 @@ namespace BranoTor.MonitoredServices
                 {
                     TimeSpan ts = dtCurrent - file.CreationTime;
 
-                    if (ts > MaxAgeInDays)
+                    if (ts > maxAge)
                     {
                         try
                         {
