@@ -514,7 +514,7 @@ namespace BranoTor
                 string title = VelbeTraWrapper.GetStringResource("String_IDS_ApplicationName");
                 // Only the ampersand is escaped for LaTeX; other special characters in the title
                 // pass through unchanged.
-                title = title.Replace(("&"), ("\\&"));
+                title = title.Replace("&", "\\&");
                 string headerMonitored = VelbeTraWrapper.GetStringResource("String_IDS_Header_MonitoredFeature");
                 string headerStatus = VelbeTraWrapper.GetStringResource("String_IDS_Header_Status");
                 string headerReason = VelbeTraWrapper.GetStringResource("String_IDS_Header_Reason");

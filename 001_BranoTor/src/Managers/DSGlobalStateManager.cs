@@ -214,7 +214,7 @@ namespace BranoTor.Managers
             Logging.LogWarn("Found a log configuration. These should not be lying around.");
             try
             {
-              File.Delete((logConfig));
+              File.Delete(logConfig);
             }
             catch (Exception e)
             {

@@ -232,7 +232,7 @@ namespace BranoTor.Managers
                             translatedNotification.HasIgnoreComboBox = multiLingualNotification.HasIgnoreComboBox;
 
                             // Each toast is tagged with the sending service's type.
-                            translatedNotification.SendingService = (long)serviceMessage.ServiceType;
+                            translatedNotification.SendingService = serviceMessage.ServiceType;
 
                             Application.Current.Dispatcher.Invoke(new Action(() => { SiCToastManager.Instance.Show(translatedNotification); }), DispatcherPriority.Normal);
                         }

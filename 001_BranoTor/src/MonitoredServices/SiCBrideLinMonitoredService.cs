@@ -713,7 +713,7 @@ namespace BranoTor.MonitoredServices
                             "String_IDS_BrideLinNotificationHeader" ),
                     NotificationText = VelbeTraWrapper.GetStringResource(
                             notificationTextKey ),
-                    SendingService = (long) ServiceType
+                    SendingService = ServiceType
                 };
 
                 // A toast already open for this service is not shown twice, but
