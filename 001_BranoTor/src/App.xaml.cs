@@ -303,15 +303,13 @@ namespace BranoTor
         #region Config handling
         private ConfigObject CreateConfigObject()
         {
-            var configuration = new ConfigObject
+            return new ConfigObject
             {
                 FrequencyInDays = _defaultFrequency,
                 Version = ChangesetInfoPSCM.GetAssemblyVersion(),
                 MaxLogFileAgeInDays = _defaultMaxLogFileAgeInDays,
                 MaxSysLogFileAgeInDays = _defaultMaxSysLogFileAgeInDays
             };
-
-            return configuration;
         }
 
         private void WriteConfig(string path, ConfigObject config)

@@ -125,8 +125,7 @@ namespace BranoTor.Managers
             // Unanchored, so the pattern matches anywhere in the value, and only a single digit is
             // accepted.
             var regex = new Regex(@"GpuPreference=[0-9];");
-            var matches = regex.Match(value);
-            return matches.Success;
+            return regex.Match(value).Success;
         }
 
         /// <summary>
@@ -138,10 +137,7 @@ namespace BranoTor.Managers
             // Path.Combine supplies the backslash separator, e.g. "HKEY_CURRENT_USER" plus the key
             // gives "HKEY_CURRENT_USER\Software\Microsoft\DirectX\UserGpuPreferences", assuming
             // AsString returns the hive name.
-            var registrySectionsKeyAndGpuPreferencesKey =
-              Path.Combine(registrySectionsKey, _userGpuPreferencesKey);
-
-            return registrySectionsKeyAndGpuPreferencesKey;
+            return Path.Combine(registrySectionsKey, _userGpuPreferencesKey);
         }
 
     }

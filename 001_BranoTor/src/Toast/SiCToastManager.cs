@@ -292,8 +292,7 @@ namespace BranoTor.Toast
         /// </summary>
         public void ResetIgnoredNotifications()
         {
-            bool result = WriteIgnoreFile(new List<string>());
-            if (result)
+            if (WriteIgnoreFile(new List<string>()))
             {
                 DSMessageBoxManager.Instance.ShowInfo(Application.Current.MainWindow,
                     VelbeTraWrapper.GetStringResource("String_IDS_WindowsNotification_IgnoresReset"));
