@@ -60,7 +60,7 @@ namespace BranoTor.Managers
         private readonly string _logDirectoryRelativeToAppDataFolder = @"Valtara Evvovik\CADCAM\DS Monitor\logs\BranoTor\logs\";
 
         private static readonly int _defaultMaxLogFileAgeInDays = 180;
-        private static readonly int _configPurgeIntervalInDays = 1;
+        private static readonly int _logsPurgeIntervalInDays = 1;
 
         private string _logDirectory;
 
@@ -124,10 +124,10 @@ namespace BranoTor.Managers
         {
             if (this._logsPurgeDispatcherTimer == null)
             {
-                // The interval is _configPurgeIntervalInDays days, so 1 gives a tick every 24
+                // The interval is _logsPurgeIntervalInDays days, so 1 gives a tick every 24
                 // hours. Passing the object's Dispatcher makes ticks run on the thread that owns
                 // it.
-                this._logsPurgeDispatcherTimer = new DispatcherTimer(new TimeSpan(_configPurgeIntervalInDays, 0, 0, 0),
+                this._logsPurgeDispatcherTimer = new DispatcherTimer(new TimeSpan(_logsPurgeIntervalInDays, 0, 0, 0),
                 DispatcherPriority.Send, this.LogsPurgeTimer_Tick, this.Dispatcher);
             }
             else

@@ -156,7 +156,7 @@ namespace BranoTor.MonitoredServices
 
         private string _logFolderPath;
 
-        private string _statusFileName;
+        private string _statusFilePath;
 
         private string _configurationFilePath;
 
@@ -210,7 +210,7 @@ namespace BranoTor.MonitoredServices
             Status = ServiceStatus.DATA_PENDING;
             Configurations = new List<Configuration>();
             _logFolderPath = CommonResources.GetConfigurationLogsPath( ServiceType );
-            _statusFileName = Path.Combine( _logFolderPath, CommonResources.GetCompleteServiceName( ServiceType ) +
+            _statusFilePath = Path.Combine( _logFolderPath, CommonResources.GetCompleteServiceName( ServiceType ) +
                 ".json" );
             _configurationFilePath = SharedBase.CommonResources.GetConfigurationFilePath( ServiceType );
             // The status file is read before the config file and the client are created; if it
@@ -846,14 +846,14 @@ namespace BranoTor.MonitoredServices
         private void ReadStatusFile()
         {
             // Create the status file if it doesn't exist
-            if( !File.Exists( _statusFileName ) )
+            if( !File.Exists( _statusFilePath ) )
             {
                 WriteStatusFile( new ShareStatusFile() );
             }
             try
             {
                 ShareStatusFile statusFile = JsonConvert.DeserializeObject<ShareStatusFile>( File.ReadAllText(
-                            _statusFileName ) );
+                            _statusFilePath ) );
                 if( statusFile != null )
                 {
                     _serviceStatus = statusFile;
@@ -890,7 +890,7 @@ namespace BranoTor.MonitoredServices
                     NullValueHandling = NullValueHandling.Ignore,
                 };
                 string text = JsonConvert.SerializeObject( status, jsonSettings );
-                File.WriteAllText( _statusFileName, text );
+                File.WriteAllText( _statusFilePath, text );
             }
             catch( Exception ex )
             {
