@@ -86,7 +86,7 @@ namespace BranoTor.Converters
         {
             for (int i = 0; i < order; i++)
             {
-                fileSize /= 1024l;
+                fileSize /= 1024L;
             }
 
             return fileSize;
